@@ -18,7 +18,7 @@ namespace BelviTec
         /// This uses the same lock object as DatabaseContext, so repository calls and other users
         /// of the shared connection are serialised against each other.
         /// </summary>
-        private static readonly object _sync = BelviTec.Dao.DatabaseContext.SyncLock;
+        private static readonly object _sync = BelviTec.DatabaseContext.SyncLock;
 
         /// <summary>
         /// Milliseconds since the Unix epoch, refreshed on every mutation and notification. It
@@ -104,7 +104,7 @@ namespace BelviTec
             {
                 // The projection is materialised before sorting, so ordering uses .NET's
                 // culture-aware string comparison rather than SQLite collation.
-                return BelviTec.Dao.DatabaseContext.Instance.Db.Table<InventoryCategory>()
+                return BelviTec.DatabaseContext.Instance.Db.Table<InventoryCategory>()
                     .Select(c => c.Name)
                     .ToList()
                     .OrderBy(x => x)
@@ -116,7 +116,7 @@ namespace BelviTec
         {
             lock (_sync)
             {
-                return BelviTec.Dao.DatabaseContext.Instance.Db.Table<InventoryUnit>()
+                return BelviTec.DatabaseContext.Instance.Db.Table<InventoryUnit>()
                     .Select(u => u.Name)
                     .ToList()
                     .OrderBy(x => x)
@@ -130,7 +130,7 @@ namespace BelviTec
             {
                 // Newest first by creation time. Deleted articles are hidden here but are still
                 // visible through GetAllArticlesIncludingDeleted.
-                return BelviTec.Dao.DatabaseContext.Instance.Db.Table<InventoryArticle>()
+                return BelviTec.DatabaseContext.Instance.Db.Table<InventoryArticle>()
                     .Where(a => !a.IsDeleted)
                     .OrderByDescending(a => a.CreatedAtUtc)
                     .ToList()
@@ -143,7 +143,7 @@ namespace BelviTec
         {
             lock (_sync)
             {
-                return BelviTec.Dao.DatabaseContext.Instance.Db.Table<InventoryArticle>()
+                return BelviTec.DatabaseContext.Instance.Db.Table<InventoryArticle>()
                     .ToList()
                     .Select(MapToViewItem)
                     .ToList();
@@ -154,7 +154,7 @@ namespace BelviTec
         {
             lock (_sync)
             {
-                return BelviTec.Dao.DatabaseContext.Instance.Db.Table<InventoryArticle>()
+                return BelviTec.DatabaseContext.Instance.Db.Table<InventoryArticle>()
                     .Where(a => a.IsDeleted)
                     .Select(a => a.Ugs)
                     .Where(u => !string.IsNullOrWhiteSpace(u))
@@ -171,7 +171,7 @@ namespace BelviTec
 
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 var a = FindArticleByUgs(db, normalizedUgs);
                 return a == null ? null : MapToViewItem(a);
             }
@@ -187,7 +187,7 @@ namespace BelviTec
             {
                 // This is an exact, case-sensitive match on the trimmed UGS, unlike
                 // FindArticleByUgs, which falls back to a case-insensitive lookup.
-                var query = BelviTec.Dao.DatabaseContext.Instance.Db.Table<InventoryFlowEntry>().Where(f => f.ArticleUgs == normalized);
+                var query = BelviTec.DatabaseContext.Instance.Db.Table<InventoryFlowEntry>().Where(f => f.ArticleUgs == normalized);
                 var list = query.ToList();
                 // An empty type or "Tous" means no filter. Type comparison is case-insensitive.
                 if (!string.IsNullOrWhiteSpace(flowType) && !string.Equals(flowType, "Tous", StringComparison.OrdinalIgnoreCase))
@@ -211,7 +211,7 @@ namespace BelviTec
         {
             lock (_sync)
             {
-                return BelviTec.Dao.DatabaseContext.Instance.Db.Table<InventoryFlowEntry>().OrderByDescending(f => f.CreatedAtUtc).ToList();
+                return BelviTec.DatabaseContext.Instance.Db.Table<InventoryFlowEntry>().OrderByDescending(f => f.CreatedAtUtc).ToList();
             }
         }
 
@@ -287,7 +287,7 @@ namespace BelviTec
 
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 var article = FindArticleByUgs(db, normalized, false);
                 if (article == null) return new ArticleMetrics();
                 // All receipts are aggregated for the single article requested, so the cost grows
@@ -319,7 +319,7 @@ namespace BelviTec
         {
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 var allArticles = db.Table<InventoryArticle>().Where(a => !a.IsDeleted).ToList();
                 var metricsMap = ComputeRealSalesMetricsByUgs(db);
 
@@ -363,7 +363,7 @@ namespace BelviTec
         {
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 int threshold = BelviTec.Helpers.SettingsService.Current.GlobalLowStockThresholdPercent;
                 var allArticles = db.Table<InventoryArticle>().Where(a => !a.IsDeleted).ToList();
 
@@ -406,7 +406,7 @@ namespace BelviTec
             int threshold = BelviTec.Helpers.SettingsService.Current.GlobalLowStockThresholdPercent;
             lock (_sync)
             {
-                return BelviTec.Dao.DatabaseContext.Instance.Db.Table<InventoryArticle>()
+                return BelviTec.DatabaseContext.Instance.Db.Table<InventoryArticle>()
                     .Where(a => !a.IsDeleted)
                     .ToList()
                     .Where(a => IsStockAlert(a.Quantity, a.LastRestockQuantity, threshold))
@@ -428,7 +428,7 @@ namespace BelviTec
         {
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 var metricsMap = ComputeRealSalesMetricsByUgs(db);
 
                 var allArticles = db.Table<InventoryArticle>()
@@ -471,7 +471,7 @@ namespace BelviTec
         {
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 var allArticles = db.Table<InventoryArticle>().Where(a => !a.IsDeleted).ToList();
                 var totalValue = allArticles.Sum(a => (decimal)a.Quantity * a.SalePrice);
 
@@ -504,7 +504,7 @@ namespace BelviTec
         {
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 var rawFlows = db.Table<InventoryFlowEntry>()
                     .OrderByDescending(f => f.CreatedAtUtc)
                     .Take(15)
@@ -618,7 +618,7 @@ namespace BelviTec
 
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 var validSales = db.Table<SaleReceipt>().Where(r => !r.IsCancelled).ToList();
 
                 return slots.Select(slot =>
@@ -655,7 +655,7 @@ namespace BelviTec
 
             lock (_sync)
             {
-                return FindArticleByUgs(BelviTec.Dao.DatabaseContext.Instance.Db, normalized) != null;
+                return FindArticleByUgs(BelviTec.DatabaseContext.Instance.Db, normalized) != null;
             }
         }
 
@@ -671,13 +671,13 @@ namespace BelviTec
             {
                 // This is an exact, case-sensitive match on the trimmed name. A name differing
                 // only by case is inserted as a new row.
-                var existing = BelviTec.Dao.DatabaseContext.Instance.Db.Table<InventoryCategory>().FirstOrDefault(c => c.Name == normalized);
+                var existing = BelviTec.DatabaseContext.Instance.Db.Table<InventoryCategory>().FirstOrDefault(c => c.Name == normalized);
                 if (existing != null)
                 {
                     return existing.Name;
                 }
 
-                BelviTec.Dao.DatabaseContext.Instance.Db.Insert(new InventoryCategory { Name = normalized });
+                BelviTec.DatabaseContext.Instance.Db.Insert(new InventoryCategory { Name = normalized });
                 return normalized;
             }
         }
@@ -692,7 +692,7 @@ namespace BelviTec
 
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 var existing = db.Table<InventoryCategory>().FirstOrDefault(c => c.Name == normalized);
                 if (existing != null)
                 {
@@ -739,13 +739,13 @@ namespace BelviTec
 
             lock (_sync)
             {
-                var existing = BelviTec.Dao.DatabaseContext.Instance.Db.Table<InventoryUnit>().FirstOrDefault(c => c.Name == normalized);
+                var existing = BelviTec.DatabaseContext.Instance.Db.Table<InventoryUnit>().FirstOrDefault(c => c.Name == normalized);
                 if (existing != null)
                 {
                     return existing.Name;
                 }
 
-                BelviTec.Dao.DatabaseContext.Instance.Db.Insert(new InventoryUnit { Name = normalized });
+                BelviTec.DatabaseContext.Instance.Db.Insert(new InventoryUnit { Name = normalized });
                 return normalized;
             }
         }
@@ -760,12 +760,12 @@ namespace BelviTec
 
             lock (_sync)
             {
-                var existing = BelviTec.Dao.DatabaseContext.Instance.Db.Table<InventoryUnit>().FirstOrDefault(c => c.Name == normalized);
+                var existing = BelviTec.DatabaseContext.Instance.Db.Table<InventoryUnit>().FirstOrDefault(c => c.Name == normalized);
                 if (existing != null)
                 {
                     // Articles that use the deleted unit keep the unit name. No reassignment
                     // happens.
-                    BelviTec.Dao.DatabaseContext.Instance.Db.Delete<InventoryUnit>(existing.Name);
+                    BelviTec.DatabaseContext.Instance.Db.Delete<InventoryUnit>(existing.Name);
                 }
             }
         }
@@ -780,7 +780,7 @@ namespace BelviTec
 
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 // Deleted rows are included so that an earlier soft-deleted UGS is revived in
                 // place, keeping its Id and CreatedAtUtc, instead of causing a duplicate insert.
                 var existing = FindArticleByUgs(db, normalizedUgs, includeDeleted: true);
@@ -892,7 +892,7 @@ namespace BelviTec
 
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 var article = FindArticleByUgs(db, normalizedUgs);
                 if (article == null)
                 {
@@ -976,9 +976,9 @@ namespace BelviTec
             }
         }
 
-        public QuantityAdjustResult AdjustArticleQuantity(string ugs, int delta, string flowType = "Ajustement", string description = "Ajustement de quantite", bool notify = true)
+        public QuantityAdjustResult AdjustArticleQuantity(string ugs, int delta, string flowType = "Ajustement", string description = "Ajustement de quantite", bool notify = true, bool recordMovement = true)
         {
-            return AdjustArticleQuantityAt(ugs, delta, flowType, description, DateTime.UtcNow, notify);
+            return AdjustArticleQuantityAt(ugs, delta, flowType, description, DateTime.UtcNow, notify, recordMovement);
         }
 
         public QuantityAdjustResult SetArticleQuantity(string ugs, int targetStock, string flowType = "Correction", string description = "Correction d'inventaire")
@@ -996,7 +996,7 @@ namespace BelviTec
 
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 var article = FindArticleByUgs(db, normalizedUgs);
                 if (article == null)
                 {
@@ -1028,7 +1028,7 @@ namespace BelviTec
             return SetArticleQuantity(ugs, realStock, flowType, description);
         }
 
-        public QuantityAdjustResult AdjustArticleQuantityAt(string ugs, int delta, string flowType, string description, DateTime atUtc, bool notify = true)
+        public QuantityAdjustResult AdjustArticleQuantityAt(string ugs, int delta, string flowType, string description, DateTime atUtc, bool notify = true, bool recordMovement = true)
         {
             var normalizedUgs = Normalize(ugs);
             if (string.IsNullOrWhiteSpace(normalizedUgs))
@@ -1038,7 +1038,7 @@ namespace BelviTec
 
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 var article = FindArticleByUgs(db, normalizedUgs);
                 if (article == null)
                 {
@@ -1063,7 +1063,7 @@ namespace BelviTec
                 article.UpdatedAtUtc = DateTime.UtcNow;
                 db.Update(article);
 
-                db.Insert(new InventoryFlowEntry
+                if (recordMovement) db.Insert(new InventoryFlowEntry
                 {
                     Id = Guid.NewGuid().ToString("N"),
                     ArticleUgs = article.Ugs,
@@ -1122,7 +1122,7 @@ namespace BelviTec
 
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 var existing = FindArticleByUgs(db, normalizedUgs, includeDeleted: true);
 
                 if (existing == null)
@@ -1277,7 +1277,7 @@ namespace BelviTec
 
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 // Only live articles are found. A delete for an already deleted or unknown UGS
                 // returns false.
                 var article = FindArticleByUgs(db, normalizedUgs);
@@ -1309,7 +1309,7 @@ namespace BelviTec
 
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 var article = FindArticleByUgs(db, normalizedUgs);
                 if (article == null)
                 {
@@ -1360,7 +1360,7 @@ namespace BelviTec
         {
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 var allArticles = db.Table<InventoryArticle>().ToList();
                 var rng = new System.Random();
                 var mapping = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -1378,7 +1378,7 @@ namespace BelviTec
                             // retries until the value is unused both in the table and in this run.
                             var val = (long)(rng.NextDouble() * 10000000000000L);
                             newUgs = val.ToString("D13");
-                        } while (BelviTec.Dao.DatabaseContext.Instance.Db.Table<InventoryArticle>().FirstOrDefault(a => a.Ugs == newUgs) != null ||
+                        } while (BelviTec.DatabaseContext.Instance.Db.Table<InventoryArticle>().FirstOrDefault(a => a.Ugs == newUgs) != null ||
                                  mapping.Values.Contains(newUgs));
 
                         string oldUgs = art.Ugs;
@@ -1518,7 +1518,7 @@ namespace BelviTec
 
             lock (_sync)
             {
-                var db = BelviTec.Dao.DatabaseContext.Instance.Db;
+                var db = BelviTec.DatabaseContext.Instance.Db;
                 var existing = FindArticleByUgs(db, normalizedUgs);
                 if (existing != null)
                 {

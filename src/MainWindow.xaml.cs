@@ -427,7 +427,7 @@ namespace BelviTec
 
         public void NavigateToArticleDetails(ArticleItem article)
         {
-            SetContentWithAnimation(new ArticleDetailsPage(article, isNew: false));
+            SetContentWithAnimation(new ArticleDetailsPage(article, isEmbedded: false));
         }
         
         public void NavigateToListeArticles()

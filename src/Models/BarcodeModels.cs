@@ -144,4 +144,28 @@ namespace BelviTec.Models
             BarcodeTemplateRepository.SaveTemplates(SavedTemplates);
         }
     }
+
+    /// <summary>
+    /// Modèle de planche d'étiquettes proposé dans la configuration (dimensions en mm).
+    /// </summary>
+    public class LabelTemplateDef
+    {
+        public string Category { get; set; } = string.Empty;
+        public string Name { get; set; } = string.Empty;
+        public string Usage { get; set; } = string.Empty;
+        public string Popularity { get; set; } = string.Empty;
+        public string PaperType { get; set; } = string.Empty;
+        public double PageWidth { get; set; }
+        public double PageHeight { get; set; }
+        public int Columns { get; set; }
+        public int Rows { get; set; }
+        public double LabelWidth { get; set; }
+        public double LabelHeight { get; set; }
+        public double MarginTop { get; set; }
+        public double MarginBottom { get; set; }
+        public double MarginLeft { get; set; }
+        public double MarginRight { get; set; }
+        public double GapHoriz { get; set; }
+        public double GapVertic { get; set; }
+    }
 }

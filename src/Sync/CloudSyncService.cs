@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
 using BelviTec.Networking;
-using BelviTec.Db;
 using BelviTec.Helpers;
 using BelviTec.Licensing;
 
@@ -265,7 +264,7 @@ namespace BelviTec.Sync
                     // never affects the result returned here, and it is not covered by the backup
                     // lock.
                     _ = Task.Run(async () => {
-                        try { await BelviTec.Networking.CloudSyncService.Instance.PushInventorySnapshotAsync(silent: true).ConfigureAwait(false); } catch {}
+                        try { await BelviTec.Networking.CloudSyncService.Instance.PushInventorySnapshotAsync().ConfigureAwait(false); } catch {}
                     });
                 }
                 return uploaded;

@@ -8,7 +8,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using BelviTec.App.Models;
 using BelviTec.Helpers;
 using BelviTec.Licensing;
 using QuestPDF.Fluent;

@@ -215,7 +215,7 @@ namespace BelviTec.Views
                             txtLoginStatus.Text = "Configuration de la boutique terminée.";
 
                             // Purge des données locales pour n'avoir que la boutique cloud propre !
-                            SoftwareResetService.PurgeAllStoreData(preserveCloudConfig: false);
+                            SoftwareResetService.PurgeAllStoreData(keepAdminUser: false);
 
                             // Sauvegarder dans les settings les paramètres cloud
                             var settings = BelviTec.Helpers.SettingsService.Current;
@@ -364,7 +364,7 @@ namespace BelviTec.Views
                             }
 
                             // Purge des données locales pour n'avoir que la boutique cloud propre !
-                            SoftwareResetService.PurgeAllStoreData(preserveCloudConfig: false);
+                            SoftwareResetService.PurgeAllStoreData(keepAdminUser: false);
 
                             // Sauvegarder dans les settings
                             var settings = BelviTec.Helpers.SettingsService.Current;

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using BelviTec.Data;
 using BelviTec.Models;
 using BelviTec.Helpers;
 

@@ -1341,7 +1341,7 @@ namespace BelviTec.Views
                     else if (_pendingReportType == "Category") { articles = rawArticles.Where(a => _selectedCategories.Contains(a.Categories)); title = $"Inventaire par Catégories : {string.Join(", ", _selectedCategories)}"; }
                     else { articles = rawArticles; }
 
-                    ReportService.GenerateInventoryReport(path, title, articles);
+                    new ReportService().GenerateInventoryPdf(path, articles, title);
                 }
             }
             else // EXCEL (CSV)

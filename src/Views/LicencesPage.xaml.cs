@@ -302,7 +302,7 @@ namespace BelviTec.Views
             if (BtnCloudSyncLic != null) BtnCloudSyncLic.IsEnabled = false;
             if (TxtCloudSyncLic != null) TxtCloudSyncLic.Text = "Sauvegarde en cours...";
 
-            bool ok = await BelviTec.Sync.CloudSyncService.BackupToCloudAsync(isAutomatic: false);
+            bool ok = await BelviTec.Sync.CloudSyncService.BackupToCloudAsync(force: true);
 
             if (BtnCloudSyncLic != null) BtnCloudSyncLic.IsEnabled = true;
             if (TxtCloudSyncLic != null) TxtCloudSyncLic.Text = "Sauvegarde Cloud";

@@ -428,6 +428,21 @@ namespace BelviTec.Views
             icProductGrid.Width = width;
         }
 
+        /// <summary>
+        /// Depth-first search of the visual tree for the first child of type T (the items panel).
+        /// </summary>
+        private static T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+        {
+            for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = System.Windows.Media.VisualTreeHelper.GetChild(parent, i);
+                if (child is T found) return found;
+                var inner = FindVisualChild<T>(child);
+                if (inner != null) return inner;
+            }
+            return null;
+        }
+
         private void btnGlobalDiscountType_Click(object sender, RoutedEventArgs e)
         {
             MarkCartAsModified();

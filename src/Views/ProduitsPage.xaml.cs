@@ -15,7 +15,6 @@ using System.Runtime.CompilerServices;
 
 using System.Globalization;
 
-using BelviTec.Databases;
 using BelviTec.Reports;
 
 namespace BelviTec.Views
@@ -476,7 +475,7 @@ namespace BelviTec.Views
                 {
                     // The PDF covers every loaded article in its current sort order, whatever the
                     // search, status filter or page.
-                    ReportService.GenerateInventoryReport(dlg.FileName, "Liste des Articles", _allProducts);
+                    new ReportService().GenerateInventoryPdf(dlg.FileName, _allProducts, "Liste des Articles");
                     ModernNotificationWindow.Show("Inventaire exporté avec succès en PDF !", "Export PDF", NotificationType.Success);
                 }
             }

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using BelviTec.Controls;
 using BelviTec.Helpers;
 using BelviTec.Licensing;
 using BelviTec.Models;

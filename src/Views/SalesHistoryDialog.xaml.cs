@@ -166,7 +166,7 @@ namespace BelviTec.Views
                 }
 
                 string cancelledBy = MainWindow.CurrentUser?.FullName ?? "Admin";
-                var result = SalesRepository.Instance.CancelSale(sale.Id, cancelledBy, restoreStock: true, forceOverride: true);
+                var result = SalesRepository.Instance.CancelSale(sale.Id, cancelledBy, restoreStock: true);
                 if (result.Success)
                 {
                     ModernNotificationWindow.Show("La vente a été annulée avec succès.", "Succès", NotificationType.Success);

@@ -27,7 +27,7 @@ public partial class SplashScreenWindow : Window
                 Dispatcher.Invoke(() => txtStatus.Text = "Connexion à la base de données et chargement du catalogue...");
                 Dispatcher.Invoke(() => txtStatus.Text = "Indexation et préchauffage en mémoire...");
                 // Préchauffage du singleton
-                var articles = BelviTec.Domain.Repositories.InventoryRepository.Instance.GetArticles().ToList();
+                var articles = BelviTec.InventoryRepository.Instance.GetArticles().ToList();
 
                 Dispatcher.Invoke(() => txtStatus.Text = "Lancement du serveur réseau...");
                 BelviTec.Networking.BelviTecServer.Instance.Start();

@@ -1,8 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Media;
-using BelviTec.Domain.Models;
-using BelviTec.Domain.Repositories;
 
 namespace BelviTec.Views
 {
