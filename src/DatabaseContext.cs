@@ -69,8 +69,8 @@ namespace BelviTec
             // Index sur ReceiptNumber pour les recherches par numéro.
             try { Db.Execute("CREATE INDEX IF NOT EXISTS idx_salereceipt_number ON SaleReceipt(ReceiptNumber)"); } catch { }
 
-            // JSON import runs before MigrateSaleItems, so receipts brought in from sales.json
-            // also get their items copied to the SaleItem table.
+            // JSON import writes receipts from sales.json together with their lines in the
+            // SaleItem table; MigrateSaleItems then copies lines from the old ItemsBlob column.
             MigrateJsonToSqlite(DataDirectory);
             MigrateSaleItems();
             SeedUsers();
@@ -216,7 +216,20 @@ namespace BelviTec
                     // file is retried on the next start, but the empty-table check skips the
                     // insert.
                     if (data != null && data.Receipts.Count > 0 && Db.Table<SaleReceipt>().Count() == 0)
+                    {
                         Db.InsertAll(data.Receipts);
+                        var itemsToInsert = new List<SaleItem>();
+                        foreach (var receipt in data.Receipts)
+                        {
+                            foreach (var item in receipt.Items ?? new List<SaleItem>())
+                            {
+                                if (string.IsNullOrWhiteSpace(item.Id)) item.Id = Guid.NewGuid().ToString("N");
+                                item.ReceiptId = receipt.Id;
+                                itemsToInsert.Add(item);
+                            }
+                        }
+                        Db.InsertAll(itemsToInsert);
+                    }
                     File.Move(oldSales, oldSales + ".migrated");
                 }
                 catch { }

@@ -258,6 +258,7 @@ namespace BelviTec
             // The user is cleared before ShowLogin so permission checks and role branches cannot
             // act for the previous user.
             CurrentUser = null;
+            MenuListBox.SelectedIndex = -1;
             ShowLogin();
         }
 

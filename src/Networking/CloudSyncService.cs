@@ -736,7 +736,7 @@ namespace BelviTec.Networking
                             AmountPaid = GetDecimalProp(saleElem, "amountPaid", "amount_paid"),
                             Reliquat = GetDecimalProp(saleElem, "reliquat", "change"),
                             PaymentMethod = GetStringProp(saleElem, "paymentMethod", "payment_method") is var pm && !string.IsNullOrWhiteSpace(pm) ? pm : "Espèces",
-                            CreatedByUserName = GetStringProp(saleElem, "cashier", "createdByUserName", "user_name") is var un && !string.IsNullOrWhiteSpace(un) ? un : "Mobile",
+                            CreatedByUserName = GetStringProp(saleElem, "cashier", "userName", "createdByUserName", "user_name") is var un && !string.IsNullOrWhiteSpace(un) ? un : "Mobile",
                             CustomerName = GetStringProp(saleElem, "customerName", "customer_name"),
                             CustomerPhone = GetStringProp(saleElem, "customerPhone", "customer_phone")
                         };

@@ -541,7 +541,7 @@ namespace BelviTec.Views
                 (string.IsNullOrEmpty(query) || 
                  (p.Title != null && p.Title.ToLower().Contains(query)) || 
                  (p.Ugs != null && p.Ugs.ToLower().Contains(query)) || 
-                 (p.Category != null && p.Category.ToLower().Contains(query))) &&
+                 (p.Categories != null && p.Categories.ToLower().Contains(query))) &&
                 (_selectedStatusFilter != "Rupture" || p.Status == "Rupture") &&
                 (_selectedStatusFilter != "Rupture imminente" || p.Status == "Rupture imminente") &&
                 (_selectedStatusFilter != "En stock" || p.Status == "En stock")
