@@ -334,6 +334,7 @@ public static class PrintHelper
     {
         // The licence is set before any QuestPDF document is built in this path.
         QuestPDF.Settings.License = LicenseType.Community;
+        QuestPDF.Settings.UseSystemFonts = true;
         if (settings == null) settings = SettingsService.Current;
 
         // Format is matched by substring: A4 wins over A5, and any format containing "58" counts

@@ -13,6 +13,7 @@ namespace BelviTec.Reports
         public static QuestPDF.Infrastructure.IDocument CreateInvoiceDocument(BelviTec.Models.SaleReceipt receipt, BelviTec.Models.AppSettings? settings = null)
         {
             QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
+            QuestPDF.Settings.UseSystemFonts = true;
             // A null settings argument falls back to the shared current settings.
             settings ??= BelviTec.Helpers.SettingsService.Current;
             

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using BelviTec.Models;
+using QuestPDF.Fluent;
 
 namespace BelviTec.Reports
 {

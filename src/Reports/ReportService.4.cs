@@ -204,6 +204,7 @@ public partial class ReportService
     {
         // The licence must be set before the document is generated.
         QuestPDF.Settings.License = LicenseType.Community;
+        QuestPDF.Settings.UseSystemFonts = true;
 
         // Each item is repeated once per copy, using the same object. Zero or negative Copies adds
         // nothing.

@@ -21,6 +21,7 @@ namespace BelviTec.Reports
         {
             // The licence is set on every call, before any document is created.
             QuestPDF.Settings.License = QuestPDF.Infrastructure.LicenseType.Community;
+            QuestPDF.Settings.UseSystemFonts = true;
 
             // Sorting by revenue, highest first, makes the first element the best product and
             // gives each table row its rank.
@@ -288,5 +289,18 @@ namespace BelviTec.Reports
                 });
             }).GeneratePdf(filePath);
         }
+
+        // Header cells of both ranking tables: the dark band of the sales table header.
+        private static IContainer CellStyle(IContainer container) => HeaderStyle(container);
+
+        // Data cells take the row's stripe colour, so every cell of a row shares it.
+        private static IContainer BodyStyle(IContainer container, string rowBg) => container
+            .Background(rowBg)
+            .PaddingVertical(4.5f)
+            .PaddingHorizontal(6)
+            .BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3);
+
+        // Totals row under each table, as in the sales report.
+        private static IContainer FooterStyle(IContainer container) => TotalStyle(container);
     }
 }

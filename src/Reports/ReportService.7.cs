@@ -24,6 +24,8 @@ public partial class ReportService
     /// </summary>
     public void GenerateStockMovementReport(IEnumerable<ArticleItem> articles, string filePath)
     {
+        QuestPDF.Settings.License = LicenseType.Community;
+        QuestPDF.Settings.UseSystemFonts = true;
         string reportTitle = $"Rapport Articles exInventaire ({articles.Count()} materiels)";
 
         Document.Create(container =>
@@ -107,16 +109,16 @@ public partial class ReportService
                                     // Numbers are formatted with the invariant culture so the PDF
                                     // reads the same whatever the machine's regional settings.
                                     table.Cell().Element(CellStyle).Text(item.Id.ToString(CultureInfo.InvariantCulture));
-                                    table.Cell().Element(CellStyle).Text(item.Category);
-                                    table.Cell().Element(CellStyle).Text(item.Sku);
-                                    table.Cell().Element(CellStyle).Text(item.Name);
+                                    table.Cell().Element(CellStyle).Text(item.Categories);
+                                    table.Cell().Element(CellStyle).Text(item.Ugs);
+                                    table.Cell().Element(CellStyle).Text(item.Title);
                                     table.Cell().Element(CellStyle).AlignRight().Text(item.OpeningStock.ToString(CultureInfo.InvariantCulture));
                                     table.Cell().Element(CellStyle).Text(item.Unit);
                                     table.Cell().Element(CellStyle).AlignRight().Text(item.ReceivedQuantity.ToString(CultureInfo.InvariantCulture));
-                                    table.Cell().Element(CellStyle).AlignRight().Text(item.SoldQuantity.ToString(CultureInfo.InvariantCulture));
+                                    table.Cell().Element(CellStyle).AlignRight().Text(item.SalesCount.ToString(CultureInfo.InvariantCulture));
                                     table.Cell().Element(CellStyle).AlignRight().Text(item.AdjustedQuantity.ToString(CultureInfo.InvariantCulture));
                                     table.Cell().Element(CellStyle).AlignRight().Text(item.TheoreticalStock.ToString(CultureInfo.InvariantCulture));
-                                    table.Cell().Element(CellStyle).AlignRight().Text(item.ActualStock.ToString(CultureInfo.InvariantCulture));
+                                    table.Cell().Element(CellStyle).AlignRight().Text(item.Quantity);
                                     table.Cell().Element(CellStyle).AlignRight().Text(item.Discrepancy.ToString(CultureInfo.InvariantCulture));
                                     table.Cell().Element(CellStyle).Text(item.Status);
                                 }
@@ -154,6 +156,8 @@ public partial class ReportService
     /// </summary>
     public void GenerateComprehensiveStockReport(IEnumerable<ArticleItem> articles, IEnumerable<InventoryMovement> movements, string filePath)
     {
+        QuestPDF.Settings.License = LicenseType.Community;
+        QuestPDF.Settings.UseSystemFonts = true;
         // Counts are computed before rendering so the title shows the totals, e.g. 40 articles and
         // 120 movements.
         string reportTitle = $"Rapport stock complet ({articles.Count()} materiels, {movements.Count()} mouvements)";

@@ -16,6 +16,8 @@ public partial class ReportService
 {
     public void GenerateInventoryPdf(string filePath, IEnumerable<ArticleItem> articles, string reportTitle)
     {
+        QuestPDF.Settings.License = LicenseType.Community;
+        QuestPDF.Settings.UseSystemFonts = true;
         Document.Create(container =>
         {
             container.Page(page =>
@@ -219,4 +221,7 @@ public partial class ReportService
         })
         .GeneratePdf(filePath);
     }
+
+    // Dark header band of the inventory table, as in the sales report.
+    private static IContainer HeaderCellStyle(IContainer container) => HeaderStyle(container);
 }

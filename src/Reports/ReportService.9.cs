@@ -10,15 +10,32 @@ namespace BelviTec.Reports
 {
     public partial class ReportService
     {
+        /// <summary>
+        /// Writes the stock-movement register as an A4 PDF to filePath, newest first; flows with a
+        /// zero delta are left out of the table.
+        /// </summary>
+        public static void GenerateFlowsReport(string filePath, IEnumerable<InventoryFlowEntry> flows)
+        {
+            QuestPDF.Settings.License = LicenseType.Community;
+            QuestPDF.Settings.UseSystemFonts = true;
+            hn report = new hn { flows = flows };
+            QuestPDF.Fluent.Document.Create(new Action<IDocumentContainer>(report.bed)).GeneratePdf(filePath);
+        }
+
+        // Header cell of the flows table: the dark band of the sales report header.
+        private static IContainer qy(IContainer container) => HeaderStyle(container);
+
         private sealed partial class hm
         {
+            public Color rowBg;
+
             public hm()
             {
             }
 
             internal IContainer bdz(IContainer c)
             {
-                return QuestPDF.Fluent.BorderExtensions.BorderColor(QuestPDF.Fluent.BorderExtensions.BorderBottom(QuestPDF.Fluent.PaddingExtensions.PaddingHorizontal(QuestPDF.Fluent.PaddingExtensions.PaddingVertical(QuestPDF.Fluent.ElementExtensions.Background(c, this.rowBg), 4.5f, Unit.Point), 6f, Unit.Point), 0.5f, Unit.Point), QuestPDF.Helpers.Colors.Grey.Lighten3);
+                return QuestPDF.Fluent.StyledBoxExtensions.BorderColor(QuestPDF.Fluent.StyledBoxExtensions.BorderBottom(QuestPDF.Fluent.PaddingExtensions.PaddingHorizontal(QuestPDF.Fluent.PaddingExtensions.PaddingVertical(QuestPDF.Fluent.StyledBoxExtensions.Background(c, this.rowBg), 4.5f, Unit.Point), 6f, Unit.Point), 0.5f, Unit.Point), QuestPDF.Helpers.Colors.Grey.Lighten3);
             }
         }
         private sealed class hn
@@ -92,7 +109,7 @@ namespace BelviTec.Reports
                         {
                             rightColumn = (this.headerRightColumn = new Action<ColumnDescriptor>(delegate (ColumnDescriptor c)
                             {
-                                QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.Bold<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.PaddingExtensions.PaddingHorizontal(QuestPDF.Fluent.PaddingExtensions.PaddingVertical(QuestPDF.Fluent.ElementExtensions.Background(c.Item(), QuestPDF.Helpers.Colors.BlueGrey.Lighten5), 3f, Unit.Point), 8f, Unit.Point), "RAPPORT OFFICIEL DE STOCK"), 7.5f)), QuestPDF.Helpers.Colors.BlueGrey.Darken3);
+                                QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.Bold<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.PaddingExtensions.PaddingHorizontal(QuestPDF.Fluent.PaddingExtensions.PaddingVertical(QuestPDF.Fluent.StyledBoxExtensions.Background(c.Item(), QuestPDF.Helpers.Colors.BlueGrey.Lighten5), 3f, Unit.Point), 8f, Unit.Point), "RAPPORT OFFICIEL DE STOCK"), 7.5f)), QuestPDF.Helpers.Colors.BlueGrey.Darken3);
                                 QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.ExtraBold<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.PaddingExtensions.PaddingTop(c.Item(), 4f, Unit.Point), "REGISTRE DES MOUVEMENTS"), 20f)), QuestPDF.Helpers.Colors.BlueGrey.Darken4);
                                 QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.PaddingExtensions.PaddingTop(c.Item(), 2f, Unit.Point), $"Édité le {System.DateTime.Now:dd/MM/yyyy à HH:mm}"), 8f), QuestPDF.Helpers.Colors.Grey.Medium);
                                 IContainer countContainer = c.Item();
@@ -101,7 +118,7 @@ namespace BelviTec.Reports
                         }
                         QuestPDF.Fluent.ColumnExtensions.Column(rightContainer, rightColumn);
                     }));
-                    QuestPDF.Fluent.LineExtensions.LineColor(QuestPDF.Fluent.LineExtensions.LineHorizontal(QuestPDF.Fluent.PaddingExtensions.PaddingBottom(QuestPDF.Fluent.PaddingExtensions.PaddingTop(col.Item(), 10f, Unit.Point), 12f, Unit.Point), 1.5f, Unit.Point), QuestPDF.Helpers.Colors.BlueGrey.Lighten3);
+                    QuestPDF.Fluent.LineExtensions.LineHorizontal(QuestPDF.Fluent.PaddingExtensions.PaddingBottom(QuestPDF.Fluent.PaddingExtensions.PaddingTop(col.Item(), 10f, Unit.Point), 12f, Unit.Point), 1.5f, Unit.Point).LineColor(QuestPDF.Helpers.Colors.BlueGrey.Lighten3);
                     IContainer tableContainer = col.Item();
                     Action<TableDescriptor> tableBuilder;
                     if ((tableBuilder = this.flowTable) == null)
@@ -198,7 +215,7 @@ namespace BelviTec.Reports
                     }
                     QuestPDF.Fluent.TableExtensions.Table(tableContainer, tableBuilder);
                 }));
-                QuestPDF.Fluent.RowExtensions.Row(QuestPDF.Fluent.PaddingExtensions.PaddingTop(QuestPDF.Fluent.BorderExtensions.BorderColor(QuestPDF.Fluent.BorderExtensions.BorderTop(page.Footer(), 0.5f, Unit.Point), QuestPDF.Helpers.Colors.Grey.Lighten3), 5f, Unit.Point), new Action<RowDescriptor>(delegate (RowDescriptor row)
+                QuestPDF.Fluent.RowExtensions.Row(QuestPDF.Fluent.PaddingExtensions.PaddingTop(QuestPDF.Fluent.StyledBoxExtensions.BorderColor(QuestPDF.Fluent.StyledBoxExtensions.BorderTop(page.Footer(), 0.5f, Unit.Point), QuestPDF.Helpers.Colors.Grey.Lighten3), 5f, Unit.Point), new Action<RowDescriptor>(delegate (RowDescriptor row)
                 {
                     QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(row.RelativeItem(1f), "BelviTec ERP · Gestion Commerciale & Points de Vente"), 7.5f), QuestPDF.Helpers.Colors.Grey.Medium);
                     QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.AlignmentExtensions.AlignCenter(row.RelativeItem(1f)), new Action<TextDescriptor>(delegate (TextDescriptor x)
@@ -222,7 +239,7 @@ namespace BelviTec.Reports
 
             internal IContainer Apply(IContainer container)
             {
-                return QuestPDF.Fluent.BorderExtensions.BorderColor(QuestPDF.Fluent.BorderExtensions.BorderBottom(QuestPDF.Fluent.PaddingExtensions.PaddingHorizontal(QuestPDF.Fluent.PaddingExtensions.PaddingVertical(QuestPDF.Fluent.ElementExtensions.Background(container, this.flowBg), 4f, Unit.Point), 6f, Unit.Point), 0.5f, Unit.Point), QuestPDF.Helpers.Colors.Grey.Lighten3);
+                return QuestPDF.Fluent.StyledBoxExtensions.BorderColor(QuestPDF.Fluent.StyledBoxExtensions.BorderBottom(QuestPDF.Fluent.PaddingExtensions.PaddingHorizontal(QuestPDF.Fluent.PaddingExtensions.PaddingVertical(QuestPDF.Fluent.StyledBoxExtensions.Background(container, this.flowBg), 4f, Unit.Point), 6f, Unit.Point), 0.5f, Unit.Point), QuestPDF.Helpers.Colors.Grey.Lighten3);
             }
         }
         private sealed class hr
@@ -235,7 +252,7 @@ namespace BelviTec.Reports
 
             internal IContainer bfv(IContainer container)
             {
-                return QuestPDF.Fluent.BorderExtensions.BorderColor(QuestPDF.Fluent.BorderExtensions.BorderBottom(QuestPDF.Fluent.PaddingExtensions.PaddingHorizontal(QuestPDF.Fluent.PaddingExtensions.PaddingVertical(QuestPDF.Fluent.ElementExtensions.Background(container, this.rowBg), 4f, Unit.Point), 5f, Unit.Point), 0.5f, Unit.Point), QuestPDF.Helpers.Colors.Grey.Lighten3);
+                return QuestPDF.Fluent.StyledBoxExtensions.BorderColor(QuestPDF.Fluent.StyledBoxExtensions.BorderBottom(QuestPDF.Fluent.PaddingExtensions.PaddingHorizontal(QuestPDF.Fluent.PaddingExtensions.PaddingVertical(QuestPDF.Fluent.StyledBoxExtensions.Background(container, this.rowBg), 4f, Unit.Point), 5f, Unit.Point), 0.5f, Unit.Point), QuestPDF.Helpers.Colors.Grey.Lighten3);
             }
         }
         private static class hd

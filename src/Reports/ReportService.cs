@@ -23,6 +23,7 @@ namespace BelviTec.Reports
             // QuestPDF refuses to generate a document until a license type is set, so this must
             // run before Document.Create.
             QuestPDF.Settings.License = LicenseType.Community;
+            QuestPDF.Settings.UseSystemFonts = true;
 
             // Sorting once here fixes the row order of the table, and ToList keeps the sums below
             // and the row loop from enumerating the source more than once.
@@ -215,6 +216,7 @@ namespace BelviTec.Reports
                                 // row gets the grey band.
                                 rowIndex++;
                                 var rowBg = (rowIndex % 2 == 0) ? Colors.Grey.Lighten5 : Colors.White;
+                                IContainer CellStyle(IContainer container) => container.Background(rowBg).PaddingVertical(4.5f).PaddingHorizontal(6).BorderBottom(0.5f).BorderColor(Colors.Grey.Lighten3);
 
                                 // UTC dates are shown in local time; dates with Local or
                                 // Unspecified kind are printed unchanged.
@@ -270,5 +272,20 @@ namespace BelviTec.Reports
                 });
             }).GeneratePdf(filePath);
         }
+
+        // Dark header band of the sales table; the text style applies to every header cell.
+        private static IContainer HeaderStyle(IContainer container) => container
+            .Background(Colors.BlueGrey.Darken4)
+            .PaddingVertical(5)
+            .PaddingHorizontal(6)
+            .DefaultTextStyle(x => x.FontSize(7.5f).Bold().FontColor(Colors.White));
+
+        // Totals row: light grey band set off from the last data row by a top border.
+        private static IContainer TotalStyle(IContainer container) => container
+            .Background(Colors.Grey.Lighten4)
+            .BorderTop(1).BorderColor(Colors.BlueGrey.Darken2)
+            .PaddingVertical(6)
+            .PaddingHorizontal(6)
+            .DefaultTextStyle(x => x.FontSize(9).FontColor(Colors.BlueGrey.Darken4));
     }
 }

@@ -313,6 +313,7 @@ namespace BelviTec.Views
                 // QuestPDF refuses to generate documents until a licence type is set; setting it
                 // on each print is harmless because it is a global value.
                 QuestPDF.Settings.License = LicenseType.Community;
+                QuestPDF.Settings.UseSystemFonts = true;
 
                 // Splitting on invalid file-name characters and rejoining with "_" replaces each
                 // such character, e.g. "A/B" becomes "A_B", so the UGS can be used in a path.

@@ -27,6 +27,11 @@ namespace BelviTec.Views
         private string _quantity = string.Empty;
         public string Quantity { get => _quantity; set { _quantity = value; OnPropertyChanged(nameof(Quantity)); } }
         public int LastRestockQuantity { get; set; } = 0;
+        public int OpeningStock { get; set; }
+        public int ReceivedQuantity { get; set; }
+        public int AdjustedQuantity { get; set; }
+        public int TheoreticalStock { get; set; }
+        public int Discrepancy { get; set; }
         public string Ugs { get; set; } = string.Empty;
         private string _categories = string.Empty;
         public string Categories { get => _categories; set { _categories = value; OnPropertyChanged(nameof(Categories)); } }
