@@ -166,7 +166,7 @@ sealed class CloudStore
         }
     }
 
-    /// <summary>The newest <paramref name="limit"/> sales, oldest first, as posted plus cashier and cancel state.</summary>
+    /// <summary>The newest <paramref name="limit"/> sales, oldest first, as posted (the cashier under userName) with their cancel state.</summary>
     public JsonArray Sales(string tenantId, int limit)
     {
         lock (_gate)
@@ -176,7 +176,6 @@ sealed class CloudStore
             foreach (var s in list.Skip(Math.Max(0, list.Count - limit)))
             {
                 var o = (JsonObject)s.Payload.DeepClone();
-                if (string.IsNullOrWhiteSpace(Str(o["cashier"])) && Str(o["userName"]) is { } user) o["cashier"] = user;
                 o["isCancelled"] = s.Cancelled;
                 if (s.Cancelled)
                 {
