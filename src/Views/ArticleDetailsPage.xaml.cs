@@ -94,7 +94,7 @@ namespace BelviTec.Views
             if (updated != null)
             {
                 // The DataContext is updated in place rather than replaced so the image binding
-                // sees the new ImageSource; the text fields are plain assignments, not bindings,
+                // sees the new ImagePath; the text fields are plain assignments, not bindings,
                 // so they are copied by hand below.
                 var context = this.DataContext as ArticleItem;
                 if (context != null)

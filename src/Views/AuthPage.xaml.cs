@@ -151,6 +151,8 @@ namespace BelviTec.Views
         {
             if (e.Key == Key.Enter)
             {
+                // Handled, so the default "Se connecter" button does not sign in a second time.
+                e.Handled = true;
                 Login_Click(this, new RoutedEventArgs());
             }
         }
