@@ -179,6 +179,7 @@ public static class SoftwareResetService
                 try { DatabaseContext.Instance.ReopenConnection(); } catch { }
                 try { Networking.BelviTecServer.Instance.Start(); } catch { }
                 try { Networking.CloudSyncService.Instance.StartSyncLoop(); } catch { }
+                try { Networking.RemoteControlService.Instance.Start(); } catch { }
             }
             return false;
         }

@@ -881,7 +881,7 @@ namespace BelviTec.Networking
                     if (root.TryGetProperty("receiptFooter", out var vFoot) && vFoot.ValueKind == JsonValueKind.String) s.ReceiptFooter = vFoot.GetString() ?? s.ReceiptFooter;
                     if (root.TryGetProperty("currencySymbol", out var vCur) && vCur.ValueKind == JsonValueKind.String) s.CurrencySymbol = vCur.GetString() ?? s.CurrencySymbol;
                     if (root.TryGetProperty("globalLowStockThresholdPercent", out var vThresh) && vThresh.ValueKind == JsonValueKind.Number) s.GlobalLowStockThresholdPercent = vThresh.GetInt32();
-                    if (root.TryGetProperty("ticketFormat", out var vFmt) && vFmt.ValueKind == JsonValueKind.String) s.TicketFormat = vFmt.GetString() ?? s.TicketFormat;
+                    if (root.TryGetProperty("ticketFormat", out var vFmt) && vFmt.ValueKind == JsonValueKind.String) s.TicketFormat = s.InvoiceFormat = vFmt.GetString() ?? s.TicketFormat;
                     if (root.TryGetProperty("autoPrintReceipt", out var vAutoPrint))
                     {
                         if (vAutoPrint.ValueKind == JsonValueKind.True || vAutoPrint.ValueKind == JsonValueKind.False)
