@@ -686,8 +686,9 @@ namespace BelviTec.Views
             }
 
             decimal amountPaid = ParseCurrencyAmount(txtAmountPaid?.Text);
-            // Underpayment is rejected. The change due is the overpayment and is never negative.
-            if (amountPaid < _currentGrandTotal)
+            // Underpayment is rejected, measured against the total as the page shows it (N0). The
+            // change due is the overpayment and is never negative.
+            if (amountPaid < Math.Round(_currentGrandTotal, MidpointRounding.AwayFromZero))
             {
                 ModernNotificationWindow.Show($"Le montant réglé ({amountPaid:N0} FCFA) ne peut pas être inférieur au montant dû ({_currentGrandTotal:N0} FCFA).", "Encaissement Refusé", NotificationType.Warning);
                 return;
