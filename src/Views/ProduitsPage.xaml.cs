@@ -584,14 +584,17 @@ namespace BelviTec.Views
 
             // Slice data for current page
             var pagedData = _filteredSource.Skip((_currentPage - 1) * _pageSize).Take(_pageSize).ToList();
+            // The flagged items are listed first: the new ItemsSource and each Add below raise
+            // SelectionChanged, which rewrites the page's IsSelected flags from the ListBox.
+            var flaggedItems = pagedData.Where(p => p.IsSelected).ToList();
             lbProducts.ItemsSource = new ObservableCollection<ArticleItem>(pagedData);
 
             // Synchronize visual check marks of the selected items
-            foreach (var item in pagedData)
+            foreach (var item in flaggedItems)
             {
                 // A new ItemsSource starts with no ListBox selection. Items already flagged
                 // IsSelected are re-added so their check marks survive paging.
-                if (item.IsSelected && !lbProducts.SelectedItems.Contains(item))
+                if (!lbProducts.SelectedItems.Contains(item))
                     lbProducts.SelectedItems.Add(item);
             }
 
@@ -715,6 +718,14 @@ namespace BelviTec.Views
                     _allProducts.Remove(product);
                 }
                 ApplyFilter();
+            }
+        }
+
+        private void btnDetails_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is FrameworkElement fe && fe.DataContext is ArticleItem item && Window.GetWindow(this) is MainWindow mw)
+            {
+                mw.NavigateToArticleDetails(item);
             }
         }
 
