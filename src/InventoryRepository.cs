@@ -921,8 +921,13 @@ namespace BelviTec
                 {
                     db.Insert(new InventoryUnit { Name = article.Unit });
                 }
-                // URL image paths are ignored. Only local files are copied into app storage.
-                if (!string.IsNullOrWhiteSpace(input.ImagePath) &&
+                // An empty path removes the image and a null one keeps it. URL image paths are
+                // ignored. Only local files are copied into app storage.
+                if (input.ImagePath == string.Empty)
+                {
+                    article.ImagePath = string.Empty;
+                }
+                else if (!string.IsNullOrWhiteSpace(input.ImagePath) &&
                     !input.ImagePath.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
                     !input.ImagePath.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 {
