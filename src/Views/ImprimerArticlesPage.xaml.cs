@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
+using BelviTec.Helpers;
 using BelviTec.Models;
 using BelviTec.Reports;
 
@@ -14,7 +14,8 @@ namespace BelviTec.Views
 {
     /// <summary>
     /// Label printing: lists the articles with a selection box and a copy count, shows the current
-    /// label template and writes the label sheet PDF for the selected rows.
+    /// label template, lets a saved template be chosen, and writes the label sheet PDF for the
+    /// selected rows, printed on the label printer from the settings or opened when none is set.
     /// </summary>
     public partial class ImprimerArticlesPage : UserControl
     {
@@ -23,6 +24,8 @@ namespace BelviTec.Views
         public ImprimerArticlesPage()
         {
             InitializeComponent();
+            ComboModeles.ItemsSource = BarcodeSession.SavedTemplates;
+            ComboModeles.SelectedItem = BarcodeSession.CurrentTemplate;
             ShowTemplate();
             LoadArticles();
         }
@@ -35,6 +38,15 @@ namespace BelviTec.Views
             TxtModeleTaille.Text = string.Format(inv,
                 "Étiquette {0:0.#} x {1:0.#} mm • {2} col. x {3} lig. • Page {4:0.#} x {5:0.#} mm",
                 t.LabelWidth, t.LabelHeight, t.Columns, t.Rows, t.PageWidth, t.PageHeight);
+        }
+
+        private void ComboModeles_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (ComboModeles.SelectedItem is BarcodeTemplate template)
+            {
+                BarcodeSession.CurrentTemplate = template;
+                ShowTemplate();
+            }
         }
 
         private void LoadArticles()
@@ -93,7 +105,7 @@ namespace BelviTec.Views
                 {
                     ReportService.GenerateBarcodesPdf(dialog.FileName, BarcodeSession.CurrentTemplate, selected);
                     ModernNotificationWindow.Show("Planche d'étiquettes générée avec succès !", "Export terminé", NotificationType.Success);
-                    Process.Start(new ProcessStartInfo(dialog.FileName) { UseShellExecute = true });
+                    PrintHelper.PrintPdf(dialog.FileName, SettingsService.Current.LabelPrinterName);
                 }
             }
             catch (Exception ex)
