@@ -291,10 +291,10 @@ public partial class ReportService
         if (imgBytes != null)
         {
             // The vertical gap is added as bottom padding inside each label rather than as extra
-            // rows. A label that fails to render leaves its cell empty but keeps the grid
-            // position.
+            // rows. A one-row sheet, such as a thermal page one label high, has no gap. A label
+            // that fails to render leaves its cell empty but keeps the grid position.
             container.MinHeight((float)template.LabelHeight, Unit.Millimetre)
-                     .PaddingBottom((float)template.GapVertic, Unit.Millimetre)
+                     .PaddingBottom((float)(template.Rows > 1 ? template.GapVertic : 0), Unit.Millimetre)
                      .Image(imgBytes);
         }
         return container;

@@ -103,7 +103,7 @@ namespace BelviTec.Views
                 new LabelTemplateDef { Category = "A4 - Industriel", Name = "189 Étiquettes (25.4 x 10 mm)", Usage = "Mini inventaire, sérialisation", Popularity = "⭐⭐", PaperType = "Personnalise", PageWidth = 210, PageHeight = 297, Columns = 7, Rows = 27, LabelWidth = 25.4, LabelHeight = 10, MarginTop = 13.5, MarginBottom = 13.5, MarginLeft = 16.1, MarginRight = 16.1, GapHoriz = 0, GapVertic = 0 },
                 
                 // Thermique - Retail / Prix
-                new LabelTemplateDef { Category = "Thermique - Retail / Prix", Name = "40 x 20 mm", Usage = "Supermarché, alimentation, boutique", Popularity = "⭐⭐⭐⭐⭐", PaperType = "Thermique", PageWidth = 40, PageHeight = 20, Columns = 1, Rows = 1, LabelWidth = 40, LabelHeight = 20, MarginLeft = 1, MarginRight = 1, GapHoriz = 2, GapVertic = 2 },
+                new LabelTemplateDef { Category = "Thermique - Retail / Prix", Name = "40 x 20 mm", Usage = "Supermarché, alimentation, boutique", Popularity = "⭐⭐⭐⭐⭐", PaperType = "Thermique", PageWidth = 40, PageHeight = 20, Columns = 1, Rows = 1, LabelWidth = 40, LabelHeight = 20, GapHoriz = 2, GapVertic = 2 },
                 new LabelTemplateDef { Category = "Thermique - Retail / Prix", Name = "50 x 30 mm", Usage = "Prix, code-barres, stock", Popularity = "⭐⭐⭐⭐⭐", PaperType = "Thermique", PageWidth = 50, PageHeight = 30, Columns = 1, Rows = 1, LabelWidth = 50, LabelHeight = 30, GapVertic = 2 },
                 new LabelTemplateDef { Category = "Thermique - Retail / Prix", Name = "58 x 40 mm", Usage = "Pharmacie, mini logistique", Popularity = "⭐⭐⭐⭐", PaperType = "Thermique", PageWidth = 58, PageHeight = 40, Columns = 1, Rows = 1, LabelWidth = 58, LabelHeight = 40, GapVertic = 3 },
                 
