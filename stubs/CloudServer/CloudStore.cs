@@ -220,7 +220,14 @@ sealed class CloudStore
                 taken++;
             }
             foreach (var id in (body["removeIds"] as JsonArray ?? []).Select(Str))
-                if (!string.IsNullOrWhiteSpace(id) && d.Tombstones.TryAdd(id.Trim(), now)) removed++;
+            {
+                if (string.IsNullOrWhiteSpace(id)) continue;
+                // A deletion of an article that came back after its tombstone replaces the time.
+                var key = id.Trim();
+                if (d.Tombstones.TryGetValue(key, out var t) && !(d.Articles.TryGetValue(key, out var a) && a.Stamp > t)) continue;
+                d.Tombstones[key] = now;
+                removed++;
+            }
             foreach (var rn in (body["appliedSales"] as JsonArray ?? []).Select(Str))
                 if (!string.IsNullOrWhiteSpace(rn)) d.AppliedReceipts.Add(rn.Trim());
         }
