@@ -34,6 +34,9 @@ sealed class TenantData
     public readonly Dictionary<string, (JsonObject Article, DateTimeOffset Stamp)> Articles = new(StringComparer.OrdinalIgnoreCase);
     public readonly Dictionary<string, DateTimeOffset> Tombstones = new(StringComparer.OrdinalIgnoreCase);
     public readonly HashSet<string> AppliedReceipts = new(StringComparer.OrdinalIgnoreCase);
+
+    // A tombstone stays in force until an article stamped after it arrives.
+    public bool Dead(string ugs) => Tombstones.TryGetValue(ugs, out var t) && !(Articles.TryGetValue(ugs, out var a) && a.Stamp > t);
 }
 
 sealed class CloudStore
@@ -224,7 +227,7 @@ sealed class CloudStore
                 if (string.IsNullOrWhiteSpace(id)) continue;
                 // A deletion of an article that came back after its tombstone replaces the time.
                 var key = id.Trim();
-                if (d.Tombstones.TryGetValue(key, out var t) && !(d.Articles.TryGetValue(key, out var a) && a.Stamp > t)) continue;
+                if (d.Dead(key)) continue;
                 d.Tombstones[key] = now;
                 removed++;
             }
@@ -240,11 +243,9 @@ sealed class CloudStore
         lock (_gate)
         {
             var d = Data(tenantId);
-            // A tombstone stays in force until an article stamped after it arrives.
-            bool Dead(string ugs) => d.Tombstones.TryGetValue(ugs, out var t) && !(d.Articles.TryGetValue(ugs, out var a) && a.Stamp > t);
             var tombs = new JsonObject();
             foreach (var (ugs, t) in d.Tombstones)
-                if (Dead(ugs)) tombs[ugs] = t.UtcDateTime.ToString("o");
+                if (d.Dead(ugs)) tombs[ugs] = t.UtcDateTime.ToString("o");
             var applied = new JsonObject();
             foreach (var rn in d.AppliedReceipts)
                 if (d.Sales.TryGetValue(rn, out var s)) applied[s.Receipt] = UgsOf(s);
@@ -253,7 +254,7 @@ sealed class CloudStore
                 reverted[s.Receipt] = UgsOf(s);
             return new JsonObject
             {
-                ["data"] = new JsonArray(d.Articles.Where(kv => !Dead(kv.Key)).Select(kv => (JsonNode?)kv.Value.Article.DeepClone()).ToArray()),
+                ["data"] = new JsonArray(d.Articles.Where(kv => !d.Dead(kv.Key)).Select(kv => (JsonNode?)kv.Value.Article.DeepClone()).ToArray()),
                 ["tombstones"] = tombs,
                 ["appliedSales"] = applied,
                 ["revertedSales"] = reverted,
