@@ -300,6 +300,21 @@ public static class PrintHelper
     }
 
     /// <summary>
+    /// Prints a receipt on the ticket printer. When direct printing reports failure, a PDF of the
+    /// invoice is written to the export folder (a file of the same name is overwritten) and sent
+    /// to the same printer.
+    /// </summary>
+    public static void PrintReceiptOrPdf(SaleReceipt receipt)
+    {
+        var settings = SettingsService.Current;
+        if (PrintReceiptDirect(receipt, settings.TicketPrinterName, settings)) return;
+
+        string pdfPath = Path.Combine(SettingsService.GetExportDirectory(), GenerateInvoiceFileName(receipt, settings) + ".pdf");
+        ReportService.GenerateInvoicePdf(pdfPath, receipt);
+        PrintPdf(pdfPath, settings.TicketPrinterName, false);
+    }
+
+    /// <summary>
     /// Renders a SaleReceipt to IDocument and prints it directly.
     /// </summary>
     public static bool PrintReceiptDirect(SaleReceipt receipt, string? printerName = null, AppSettings? settings = null)

@@ -1477,20 +1477,9 @@ namespace BelviTec.Views
                     var sale = row.OriginalReceipt;
                     if (sale == null) return;
 
-                    var settings = SettingsService.Current;
-                    bool printed = PrintHelper.PrintReceiptDirect(sale, settings.TicketPrinterName, settings);
-
                     // When direct ticket printing fails, a PDF of the invoice is written to the
-                    // export folder and sent to the same printer. A file of the same name is
-                    // overwritten.
-                    if (!printed)
-                    {
-                        string exportDir = SettingsService.GetExportDirectory();
-                        string resolvedFileName = PrintHelper.GenerateInvoiceFileName(sale, settings);
-                        string tempPath = Path.Combine(exportDir, resolvedFileName + ".pdf");
-                        ReportService.GenerateInvoicePdf(tempPath, sale);
-                        PrintHelper.PrintPdf(tempPath, settings.TicketPrinterName, false);
-                    }
+                    // export folder and sent to the same printer.
+                    PrintHelper.PrintReceiptOrPdf(sale);
                 }
                 catch (Exception ex)
                 {

@@ -95,16 +95,7 @@ namespace BelviTec.Views
             // PDF in the export folder sent to the same printer when direct printing fails.
             try
             {
-                var settings = SettingsService.Current;
-                bool printed = PrintHelper.PrintReceiptDirect(_receipt, settings.TicketPrinterName, settings);
-                if (!printed)
-                {
-                    string exportDir = SettingsService.GetExportDirectory();
-                    string fileName = PrintHelper.GenerateInvoiceFileName(_receipt, settings);
-                    string pdfPath = Path.Combine(exportDir, fileName + ".pdf");
-                    ReportService.GenerateInvoicePdf(pdfPath, _receipt);
-                    PrintHelper.PrintPdf(pdfPath, settings.TicketPrinterName, false);
-                }
+                PrintHelper.PrintReceiptOrPdf(_receipt);
             }
             catch (Exception ex)
             {

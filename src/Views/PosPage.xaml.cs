@@ -768,16 +768,7 @@ namespace BelviTec.Views
             {
                 try
                 {
-                    var settings = BelviTec.Helpers.SettingsService.Current;
-                    bool printed = BelviTec.Helpers.PrintHelper.PrintReceiptDirect(_lastSavedReceipt, settings.TicketPrinterName, settings);
-                    if (!printed)
-                    {
-                        string invoice_dir = BelviTec.Helpers.SettingsService.GetExportDirectory();
-                        string fileName = BelviTec.Helpers.PrintHelper.GenerateInvoiceFileName(_lastSavedReceipt, settings);
-                        string file_path = System.IO.Path.Combine(invoice_dir, fileName + ".pdf");
-                        BelviTec.Reports.ReportService.GenerateInvoicePdf(file_path, _lastSavedReceipt);
-                        BelviTec.Helpers.PrintHelper.PrintPdf(file_path, settings.TicketPrinterName, false);
-                    }
+                    BelviTec.Helpers.PrintHelper.PrintReceiptOrPdf(_lastSavedReceipt);
                 }
                 catch (Exception ex)
                 {
