@@ -27,6 +27,7 @@ public class SettingsService
     }
     public static void Load()
     {
+        bool loadFailed = false;
         try
         {
             if (File.Exists(SettingsPath))
@@ -37,7 +38,7 @@ public class SettingsService
                 _current = JsonSerializer.Deserialize<AppSettings>(json);
             }
         }
-        catch { }
+        catch { loadFailed = true; }
 
         if (_current == null)
         {
@@ -48,7 +49,7 @@ public class SettingsService
         if (string.IsNullOrWhiteSpace(_current.MobileApiKey) || _current.MobileApiKey == "123456")
         {
             _current.MobileApiKey = GenerateDefaultApiKeyFromHwid();
-            Save(); // Persist the generated key immediately
+            if (!loadFailed) Save(); // Persist the generated key immediately unless the existing file could not be read
         }
     }
     /// <summary>

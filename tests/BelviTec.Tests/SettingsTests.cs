@@ -60,6 +60,13 @@ public class SettingsTests
             SettingsService.Load();
             Assert.Equal("MA-CLE-PERSO", SettingsService.Current.MobileApiKey);
             Assert.Equal("MA-CLE-PERSO", StoredApiKey());
+
+            // A file that cannot be read is left as it is, not replaced by the defaults, even
+            // when a new key is made (here no key is loaded yet, as on a first start).
+            SettingsService.Current.MobileApiKey = "";
+            File.WriteAllText(SettingsFile, "{\"StoreName\":");
+            SettingsService.Load();
+            Assert.Equal("{\"StoreName\":", File.ReadAllText(SettingsFile));
         });
     }
 
