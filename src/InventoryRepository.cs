@@ -1427,6 +1427,17 @@ namespace BelviTec
                             db.Update(receipt);
                         }
                     }
+
+                    // Sale line rows are stored in their own table, so each one is saved directly.
+                    var saleItems = db.Table<SaleItem>().ToList();
+                    foreach (var saleItem in saleItems)
+                    {
+                        if (saleItem.ArticleUgs != null && mapping.TryGetValue(saleItem.ArticleUgs, out var newItemUgs))
+                        {
+                            saleItem.ArticleUgs = newItemUgs;
+                            db.Update(saleItem);
+                        }
+                    }
                 }
             }
         }
