@@ -66,6 +66,7 @@ namespace BelviTec.Models
     {
         private static readonly string _dataFilePath;
         private static readonly JsonSerializerOptions _serializerOptions = new JsonSerializerOptions { WriteIndented = true };
+        private static bool _loadFailed;
 
         static BarcodeTemplateRepository()
         {
@@ -104,12 +105,18 @@ namespace BelviTec.Models
 
                 return list;
             }
-            catch { return new List<BarcodeTemplate>(); }
+            catch { _loadFailed = true; return new List<BarcodeTemplate>(); }
         }
 
         public static void SaveTemplates(IEnumerable<BarcodeTemplate> templates)
         {
             string json = JsonSerializer.Serialize(templates, _serializerOptions);
+            // Keeps a copy of a file that could not be loaded before it is replaced.
+            if (_loadFailed && File.Exists(_dataFilePath))
+            {
+                File.Copy(_dataFilePath, _dataFilePath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bak");
+                _loadFailed = false;
+            }
             // Rewrites the whole file each time; every template not in the passed sequence is
             // dropped from disk.
             File.WriteAllText(_dataFilePath, json);
