@@ -212,6 +212,9 @@ namespace BelviTec.Reports
                     // size is divided back by 300/96. Example: a 50 x 30 mm label is 590.55 x
                     // 354.33 px at 300 DPI, which arranges the root at about 188.98 x 113.39
                     // units.
+                    // The 300-unit design canvas is scaled down to that layout size so it fills the bitmap.
+                    double layoutScale = (pixelWidth / dpiScale) / designWidth;
+                    rootBorder.LayoutTransform = new System.Windows.Media.ScaleTransform(layoutScale, layoutScale);
                     rootBorder.Measure(new System.Windows.Size(pixelWidth / dpiScale, pixelHeight / dpiScale));
                     rootBorder.Arrange(new System.Windows.Rect(0, 0, pixelWidth / dpiScale, pixelHeight / dpiScale));
                     rootBorder.UpdateLayout();
