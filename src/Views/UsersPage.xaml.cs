@@ -173,6 +173,15 @@ namespace BelviTec.Views
             ClosePreview_Click(sender, e);
             if (_previewUser != null)
             {
+                var current = MainWindow.CurrentUser;
+                if (current != null && current.Role != "SUPER ADMIN")
+                {
+                    if (_previewUser.Role == "SUPER ADMIN" || _previewUser.UserName == "suppra")
+                    {
+                        ModernMessageBoxHelper.Show("Vous n'avez pas les droits nécessaires pour modifier un compte Super Administrateur.", "Accès Refusé", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
+                }
                 _currentUser = _previewUser;
                 TxtEditorTitle.Text = "Édition de l'Agent";
                 ShowEditor();
@@ -255,6 +264,14 @@ namespace BelviTec.Views
             if (string.IsNullOrWhiteSpace(EditFullName.Text) || string.IsNullOrWhiteSpace(EditUserName.Text))
             {
                 ModernMessageBoxHelper.Show("Le nom complet et l'identifiant sont obligatoires.", "Champs requis", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            var currentAgent = MainWindow.CurrentUser;
+            string selectedRole = (EditRole.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "VENDEUR";
+            if (currentAgent != null && currentAgent.Role != "SUPER ADMIN" && selectedRole == "SUPER ADMIN")
+            {
+                ModernMessageBoxHelper.Show("Vous n'avez pas les droits nécessaires pour attribuer le rôle Super Administrateur.", "Accès Refusé", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 
