@@ -18,38 +18,21 @@ namespace BelviTec.Reports
         {
             QuestPDF.Settings.License = LicenseType.Community;
             QuestPDF.Settings.UseSystemFonts = true;
-            hn report = new hn { flows = flows };
-            QuestPDF.Fluent.Document.Create(new Action<IDocumentContainer>(report.bed)).GeneratePdf(filePath);
+            FlowsReportDocument report = new FlowsReportDocument { flows = flows };
+            QuestPDF.Fluent.Document.Create(new Action<IDocumentContainer>(report.Compose)).GeneratePdf(filePath);
         }
 
         // Header cell of the flows table: the dark band of the sales report header.
-        private static IContainer qy(IContainer container) => HeaderStyle(container);
+        private static IContainer FlowHeaderStyle(IContainer container) => HeaderStyle(container);
 
-        private sealed partial class hm
-        {
-            public Color rowBg;
-
-            public hm()
-            {
-            }
-
-            internal IContainer bdz(IContainer c)
-            {
-                return QuestPDF.Fluent.StyledBoxExtensions.BorderColor(QuestPDF.Fluent.StyledBoxExtensions.BorderBottom(QuestPDF.Fluent.PaddingExtensions.PaddingHorizontal(QuestPDF.Fluent.PaddingExtensions.PaddingVertical(QuestPDF.Fluent.StyledBoxExtensions.Background(c, this.rowBg), 4.5f, Unit.Point), 6f, Unit.Point), 0.5f, Unit.Point), QuestPDF.Helpers.Colors.Grey.Lighten3);
-            }
-        }
-        private sealed class hn
+        private sealed class FlowsReportDocument
         {
             public IEnumerable<InventoryFlowEntry> flows;
             public Action<ColumnDescriptor> headerRightColumn;
             public Action<TableDescriptor> flowTable;
             public Action<PageDescriptor> pageComposer;
 
-            public hn()
-            {
-            }
-
-            internal void bed(IDocumentContainer container)
+            internal void Compose(IDocumentContainer container)
             {
                 QuestPDF.Fluent.PageExtensions.Page(container, this.pageComposer ?? (this.pageComposer = new Action<PageDescriptor>(this.ComposePage)));
             }
@@ -112,8 +95,7 @@ namespace BelviTec.Reports
                                 QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.Bold<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.PaddingExtensions.PaddingHorizontal(QuestPDF.Fluent.PaddingExtensions.PaddingVertical(QuestPDF.Fluent.StyledBoxExtensions.Background(c.Item(), QuestPDF.Helpers.Colors.BlueGrey.Lighten5), 3f, Unit.Point), 8f, Unit.Point), "RAPPORT OFFICIEL DE STOCK"), 7.5f)), QuestPDF.Helpers.Colors.BlueGrey.Darken3);
                                 QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.ExtraBold<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.PaddingExtensions.PaddingTop(c.Item(), 4f, Unit.Point), "REGISTRE DES MOUVEMENTS"), 20f)), QuestPDF.Helpers.Colors.BlueGrey.Darken4);
                                 QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.PaddingExtensions.PaddingTop(c.Item(), 2f, Unit.Point), $"Édité le {System.DateTime.Now:dd/MM/yyyy à HH:mm}"), 8f), QuestPDF.Helpers.Colors.Grey.Medium);
-                                IContainer countContainer = c.Item();
-                                QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.SemiBold<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(countContainer, $"{System.Linq.Enumerable.Count<InventoryFlowEntry>(this.flows)} mouvement{((System.Linq.Enumerable.Count<InventoryFlowEntry>(this.flows) > 1) ? "s" : "")} répertorié{((System.Linq.Enumerable.Count<InventoryFlowEntry>(this.flows) > 1) ? "s" : "")}"), 8.5f)), QuestPDF.Helpers.Colors.BlueGrey.Darken2);
+                                QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.SemiBold<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(c.Item(), $"{System.Linq.Enumerable.Count<InventoryFlowEntry>(this.flows)} mouvement{((System.Linq.Enumerable.Count<InventoryFlowEntry>(this.flows) > 1) ? "s" : "")} répertorié{((System.Linq.Enumerable.Count<InventoryFlowEntry>(this.flows) > 1) ? "s" : "")}"), 8.5f)), QuestPDF.Helpers.Colors.BlueGrey.Darken2);
                             }));
                         }
                         QuestPDF.Fluent.ColumnExtensions.Column(rightContainer, rightColumn);
@@ -135,49 +117,16 @@ namespace BelviTec.Reports
                             table.Header(new Action<TableCellDescriptor>(delegate (TableCellDescriptor header)
                             {
                                 QuestPDF.Elements.Table.ITableCellContainer dateCell = header.Cell();
-                                Func<IContainer, IContainer> dateStyle;
-                                if ((dateStyle = ReportService.hd.axn) == null)
-                                {
-                                    dateStyle = (ReportService.hd.axn = new Func<IContainer, IContainer>(ReportService.qy));
-                                }
-                                QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.ElementExtensions.Element((IContainer)dateCell, dateStyle), "DATE & HEURE");
+                                QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.ElementExtensions.Element(dateCell, FlowHeaderStyle), "DATE & HEURE");
                                 QuestPDF.Elements.Table.ITableCellContainer articleCell = header.Cell();
-                                Func<IContainer, IContainer> articleStyle;
-                                if ((articleStyle = ReportService.hd.axn) == null)
-                                {
-                                    articleStyle = (ReportService.hd.axn = new Func<IContainer, IContainer>(ReportService.qy));
-                                }
-                                QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.ElementExtensions.Element((IContainer)articleCell, articleStyle), "ARTICLE (UGS)");
+                                QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.ElementExtensions.Element(articleCell, FlowHeaderStyle), "ARTICLE (UGS)");
                                 QuestPDF.Elements.Table.ITableCellContainer typeCell = header.Cell();
-                                Func<IContainer, IContainer> typeStyle;
-                                if ((typeStyle = ReportService.hd.axn) == null)
-                                {
-                                    typeStyle = (ReportService.hd.axn = new Func<IContainer, IContainer>(ReportService.qy));
-                                }
-                                QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.ElementExtensions.Element((IContainer)typeCell, typeStyle), "TYPE D'OPÉRATION");
+                                QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.ElementExtensions.Element(typeCell, FlowHeaderStyle), "TYPE D'OPÉRATION");
                                 QuestPDF.Elements.Table.ITableCellContainer variationCell = header.Cell();
-                                Func<IContainer, IContainer> variationStyle;
-                                if ((variationStyle = ReportService.hd.axn) == null)
-                                {
-                                    variationStyle = (ReportService.hd.axn = new Func<IContainer, IContainer>(ReportService.qy));
-                                }
-                                QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.AlignmentExtensions.AlignRight(QuestPDF.Fluent.ElementExtensions.Element((IContainer)variationCell, variationStyle)), "VARIATION");
+                                QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.AlignmentExtensions.AlignRight(QuestPDF.Fluent.ElementExtensions.Element(variationCell, FlowHeaderStyle)), "VARIATION");
                             }));
                             IReadOnlyList<BelviTec.Views.ArticleItem> articles = InventoryRepository.Instance.GetArticles();
-                            Dictionary<string, string> titlesByUgs;
-                            if (articles == null)
-                            {
-                                titlesByUgs = null;
-                            }
-                            else
-                            {
-                                titlesByUgs = articles.ToDictionary(x => x.Ugs, x => x.Title);
-                            }
-                            if (titlesByUgs == null)
-                            {
-                                titlesByUgs = new System.Collections.Generic.Dictionary<string, string>();
-                            }
-                            Dictionary<string, string> titles = titlesByUgs;
+                            Dictionary<string, string> titles = articles?.ToDictionary(x => x.Ugs, x => x.Title) ?? new Dictionary<string, string>();
                             int rowIndex = 0;
                             IOrderedEnumerable<InventoryFlowEntry> flows_ordered = this.flows
                                 .Where((InventoryFlowEntry x) => x.Delta != 0)
@@ -188,28 +137,24 @@ namespace BelviTec.Reports
                                 rowIndex++;
                                 cellStyle.flowBg = ((rowIndex % 2 == 0) ? QuestPDF.Helpers.Colors.Grey.Lighten5 : QuestPDF.Helpers.Colors.White);
                                 string articleLabel;
-                                string title;
-                                string label;
-                                if (flow.ArticleUgs != null && titles.TryGetValue(flow.ArticleUgs, out title))
+                                if (flow.ArticleUgs != null && titles.TryGetValue(flow.ArticleUgs, out var title))
                                 {
-                                    label = title + " (" + flow.ArticleUgs + ")";
+                                    articleLabel = title + " (" + flow.ArticleUgs + ")";
                                 }
                                 else
                                 {
-                                    label = flow.ArticleUgs ?? "-";
+                                    articleLabel = flow.ArticleUgs ?? "-";
                                 }
-                                articleLabel = label;
-                                QuestPDF.Infrastructure.IContainer dateContainer = QuestPDF.Fluent.ElementExtensions.Element((IContainer)table.Cell(), new Func<IContainer, IContainer>(cellStyle.Apply));
+                                QuestPDF.Infrastructure.IContainer dateContainer = QuestPDF.Fluent.ElementExtensions.Element(table.Cell(), new Func<IContainer, IContainer>(cellStyle.Apply));
                                 Color deltaColor;
                                 string deltaText;
-                                DateTime localDate = flow.CreatedAtUtc;
-                                localDate = localDate.ToLocalTime();
+                                DateTime localDate = flow.CreatedAtUtc.ToLocalTime();
                                 QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(dateContainer, localDate.ToString("dd/MM/yy HH:mm")), 8f);
-                                QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.SemiBold<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.ElementExtensions.Element((IContainer)table.Cell(), new Func<IContainer, IContainer>(cellStyle.Apply)), articleLabel), 8f)), QuestPDF.Helpers.Colors.BlueGrey.Darken4);
-                                QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.ElementExtensions.Element((IContainer)table.Cell(), new Func<IContainer, IContainer>(cellStyle.Apply)), flow.Type), 8f);
+                                QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.SemiBold<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.ElementExtensions.Element(table.Cell(), new Func<IContainer, IContainer>(cellStyle.Apply)), articleLabel), 8f)), QuestPDF.Helpers.Colors.BlueGrey.Darken4);
+                                QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.ElementExtensions.Element(table.Cell(), new Func<IContainer, IContainer>(cellStyle.Apply)), flow.Type), 8f);
                                 deltaColor = ((flow.Delta >= 0) ? QuestPDF.Helpers.Colors.Green.Darken2 : QuestPDF.Helpers.Colors.Red.Medium);
                                 deltaText = ((flow.Delta >= 0) ? "+" : "") + flow.Delta.ToString();
-                                QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.Bold<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.AlignmentExtensions.AlignRight(QuestPDF.Fluent.ElementExtensions.Element((IContainer)table.Cell(), new Func<IContainer, IContainer>(cellStyle.Apply))), deltaText), deltaColor)), 8.5f);
+                                QuestPDF.Fluent.TextSpanDescriptorExtensions.FontSize<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.Bold<TextSpanDescriptor>(QuestPDF.Fluent.TextSpanDescriptorExtensions.FontColor<TextSpanDescriptor>(QuestPDF.Fluent.TextExtensions.Text(QuestPDF.Fluent.AlignmentExtensions.AlignRight(QuestPDF.Fluent.ElementExtensions.Element(table.Cell(), new Func<IContainer, IContainer>(cellStyle.Apply))), deltaText), deltaColor)), 8.5f);
                             }
                         }));
                     }
@@ -233,38 +178,10 @@ namespace BelviTec.Reports
         {
             public Color flowBg;
 
-            public FlowCellStyle()
-            {
-            }
-
             internal IContainer Apply(IContainer container)
             {
                 return QuestPDF.Fluent.StyledBoxExtensions.BorderColor(QuestPDF.Fluent.StyledBoxExtensions.BorderBottom(QuestPDF.Fluent.PaddingExtensions.PaddingHorizontal(QuestPDF.Fluent.PaddingExtensions.PaddingVertical(QuestPDF.Fluent.StyledBoxExtensions.Background(container, this.flowBg), 4f, Unit.Point), 6f, Unit.Point), 0.5f, Unit.Point), QuestPDF.Helpers.Colors.Grey.Lighten3);
             }
-        }
-        private sealed class hr
-        {
-            public Color rowBg;
-
-            public hr()
-            {
-            }
-
-            internal IContainer bfv(IContainer container)
-            {
-                return QuestPDF.Fluent.StyledBoxExtensions.BorderColor(QuestPDF.Fluent.StyledBoxExtensions.BorderBottom(QuestPDF.Fluent.PaddingExtensions.PaddingHorizontal(QuestPDF.Fluent.PaddingExtensions.PaddingVertical(QuestPDF.Fluent.StyledBoxExtensions.Background(container, this.rowBg), 4f, Unit.Point), 5f, Unit.Point), 0.5f, Unit.Point), QuestPDF.Helpers.Colors.Grey.Lighten3);
-            }
-        }
-        private static class hd
-        {
-            public static Func<IContainer, IContainer> axm;
-            public static Func<IContainer, IContainer> axn;
-            public static Func<IContainer, IContainer> axo;
-            public static Func<IContainer, IContainer> axp;
-            public static Func<IContainer, IContainer> axq;
-            public static Func<IContainer, IContainer> axr;
-            public static Func<IContainer, IContainer> axs;
-            public static Func<IContainer, IContainer> axt;
         }
     }
 }
