@@ -48,7 +48,7 @@ public class SettingsService
         // Generate a random API key if the default static password is detected or empty
         if (string.IsNullOrWhiteSpace(_current.MobileApiKey) || _current.MobileApiKey == "123456")
         {
-            _current.MobileApiKey = GenerateDefaultApiKeyFromHwid();
+            _current.MobileApiKey = GenerateRandomApiKey();
             if (!loadFailed) Save(); // Persist the generated key immediately unless the existing file could not be read
         }
     }
@@ -56,7 +56,7 @@ public class SettingsService
     /// Generates a random API key that is impossible to guess on the network.
     /// Formatted as EVREZA-XXXX-XXXX-XXXX (12 random hex characters).
     /// </summary>
-    public static string GenerateDefaultApiKeyFromHwid()
+    public static string GenerateRandomApiKey()
     {
         Span<byte> bytes = stackalloc byte[8];
         System.Security.Cryptography.RandomNumberGenerator.Fill(bytes);

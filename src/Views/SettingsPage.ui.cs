@@ -888,14 +888,14 @@ namespace BelviTec.Views
         }
 
         /// <summary>
-        /// Writes the hardware-derived key and saves it at once, without Save_Click, then rebuilds
+        /// Writes a new random key and saves it at once, without Save_Click, then rebuilds
         /// the QR code so the phone sees the new key.
         /// </summary>
         private void BtnGenHwidKey_Click(object sender, RoutedEventArgs e)
         {
             try
             {
-                string key = SettingsService.GenerateDefaultApiKeyFromHwid();
+                string key = SettingsService.GenerateRandomApiKey();
                 TxtMobileApiKey!.Text = key;
 
                 var settings = SettingsService.Current;
