@@ -23,13 +23,13 @@ namespace BelviTec.Networking
         private static CloudSyncService? _instance;
         public static CloudSyncService Instance => _instance ?? (_instance = new CloudSyncService());
 
-        // J10 OPTIMIZATION: Dirty flag — utilisateurs
+        // Dirty flag — utilisateurs
         private static long _usersDirtyVersion = 1;
         private static long _lastPushedUsersVersion = 0;
         private static DateTime _lastUsersPush = DateTime.MinValue;
         public static void MarkUsersDirty() => Interlocked.Increment(ref _usersDirtyVersion);
 
-        // J10: Dirty flag — stocks (modèle identique à celui des utilisateurs)
+        // Dirty flag — stocks (modèle identique à celui des utilisateurs)
         private static long _inventoryDirtyVersion = 1;
         private static long _lastPushedDirtyVersion = 0;
         private static DateTime _lastInventoryPush = DateTime.MinValue;
@@ -220,7 +220,7 @@ namespace BelviTec.Networking
                 }
                 finally
                 {
-                    (response as IDisposable)?.Dispose();
+                    response.Dispose();
                 }
                 return false;
             }
@@ -295,7 +295,7 @@ namespace BelviTec.Networking
                 ParseMap("appliedSales", appliedMap);
                 ParseMap("revertedSales", revertedMap);
 
-                int anyMutated = 0;
+                int mutatedCount = 0;
                 var touchedUgs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
                 // Articles
@@ -324,7 +324,7 @@ namespace BelviTec.Networking
 
                             if (InventoryRepository.Instance.UpsertFromCloudSync(cloudId, ugs, title, category, unit, purchasePrice, salePrice, stock, lastRestock, promoPct, promoStart, promoExpiry, updatedUtc, out bool mutated))
                             {
-                                anyMutated++;
+                                mutatedCount++;
                                 // The count includes upserts with no change; only real changes
                                 // lead to markers.
                                 if (mutated) touchedUgs.Add(ugs.Trim().ToLowerInvariant());
@@ -348,7 +348,7 @@ namespace BelviTec.Networking
                             DateTime.TryParse(prop.Value.GetString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsed))
                             when = parsed.ToUniversalTime();
                         if (InventoryRepository.Instance.SoftDeleteFromCloudSync(ugs, when))
-                            anyMutated++;
+                            mutatedCount++;
                     }
                 }
 
@@ -382,12 +382,12 @@ namespace BelviTec.Networking
                 }
 
                 // Returns the number of upserts and deletions accepted, or 0 on any failure.
-                if (anyMutated > 0)
+                if (mutatedCount > 0)
                 {
                     // UiOnly : la sync a déjà mis à jour la base directement — ne ré-écrit pas les fichiers.
                     InventoryRepository.Instance.NotifyUiOnly();
                 }
-                return anyMutated;
+                return mutatedCount;
             }
             catch (Exception)
             {
@@ -556,7 +556,7 @@ namespace BelviTec.Networking
                 {
                     // The 30-second wait runs even when a step throws; cancelling the token ends
                     // the loop here.
-                    await Task.Delay(TimeSpan.FromSeconds(30), token).ConfigureAwait(false);
+                    await Task.Delay(TimeSpan.FromSeconds(RETRY_INTERVAL_SECONDS), token).ConfigureAwait(false);
                 }
                 catch (TaskCanceledException)
                 {
@@ -668,7 +668,7 @@ namespace BelviTec.Networking
                 }
 
                 // Clé normalisée + flag d'application stock distinct de l'existence du reçu.
-                var appliedReceiptNumbers = new List<SaleReceipt>();
+                var createdReceipts = new List<SaleReceipt>();
                 bool anyStockMutated = false;
 
                 foreach (var saleElem in saleArray.EnumerateArray())
@@ -706,7 +706,7 @@ namespace BelviTec.Networking
                             // Annulée en cloud (EVREZA 2) → applique sur EVREZA 1
                             if (isCancelled && !existing.IsCancelled)
                             {
-                                bool wasNotAppliedToStock;
+                                bool reversalAlreadyApplied;
                                 lock (DatabaseContext.SyncLock)
                                 {
                                     var existingItems = DatabaseContext.Instance.Db.Table<SaleItem>().Where(i => i.ReceiptId == existing.Id).ToList();
@@ -714,10 +714,10 @@ namespace BelviTec.Networking
                                     // item already has a "cancel:" marker, meaning the pull
                                     // already applied the reversal. A receipt with no items never
                                     // counts as restored, so CancelSale is asked to restore stock.
-                                    wasNotAppliedToStock = existingItems.Count > 0 && existingItems.All(it =>
+                                    reversalAlreadyApplied = existingItems.Count > 0 && existingItems.All(it =>
                                         DatabaseContext.Instance.Db.Find<CloudStockAppliedItem>("cancel:" + receiptKeyLower + "|" + (it.ArticleUgs ?? "").Trim().ToLowerInvariant()) != null);
                                 }
-                                SalesRepository.Instance.CancelSale(existing.Id, "Synchro Cloud", false, !wasNotAppliedToStock);
+                                SalesRepository.Instance.CancelSale(existing.Id, "Synchro Cloud", false, !reversalAlreadyApplied);
                             }
                             continue; // déjà existant, skip la création
                         }
@@ -862,12 +862,12 @@ namespace BelviTec.Networking
                             });
                         }
 
-                        appliedReceiptNumbers.Add(receipt);
+                        createdReceipts.Add(receipt);
                     }
                     catch (Exception) { }
                 }
 
-                if (appliedReceiptNumbers.Count > 0)
+                if (createdReceipts.Count > 0)
                 {
                     // A stock change triggers the full notification; otherwise only the views are
                     // refreshed.
@@ -879,7 +879,7 @@ namespace BelviTec.Networking
                     {
                         InventoryRepository.Instance.NotifyUiOnly();
                     }
-                    foreach (var rec in appliedReceiptNumbers)
+                    foreach (var rec in createdReceipts)
                     {
                         SalesRepository.Instance.NotifySaleRecorded(rec);
                     }
