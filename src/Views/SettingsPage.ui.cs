@@ -828,7 +828,7 @@ namespace BelviTec.Views
                 if (ComboIpAddresses!.SelectedItem is string selectedStr && !string.IsNullOrEmpty(selectedStr) && !selectedStr.Contains("Aucune connexion"))
                 {
                     string ip = selectedStr.Split(' ')[0];
-                    string fullAddress = $"http://{ip}:{9090}";
+                    string fullAddress = $"http://{ip}:{BelviTec.Networking.BelviTecServer.PORT}";
                     Clipboard.SetText(fullAddress);
                     ModernMessageBoxHelper.Show("Adresse copiée dans le presse-papiers :\n" + fullAddress,
                         "Copié !", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -988,7 +988,7 @@ namespace BelviTec.Views
                 // The port must stay equal to the one shown in TxtServerPort, the one copied by
                 // CopyAddress_Click and the one opened by ConfigureFirewall_Click. All four use
                 // 9090.
-                int port = 9090;
+                int port = BelviTec.Networking.BelviTecServer.PORT;
 
                 string fullAddress = $"http://{ip}:{port}";
                 TxtSelectedAddress!.Text = fullAddress;
