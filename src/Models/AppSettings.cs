@@ -27,7 +27,7 @@ namespace BelviTec.Models
         public bool DirectPrint { get; set; } = true;
         public double TicketWidthMm { get; set; } = 80;
         public double TicketHeightMm { get; set; } = 0; // 0 = Continu/Auto-coupe
-        public string TicketSizeMode { get; set; } = "Continuous"; // "Continuous" / "FixedHeight"
+        public string TicketSizeMode { get; set; } = "Continuous"; // "Continuous" / "Paged"
         public double TicketMarginLeftMm { get; set; } = 3;
         public double TicketMarginRightMm { get; set; } = 3;
         public double TicketMarginTopMm { get; set; } = 4;

@@ -188,7 +188,7 @@ namespace BelviTec.Models
         [PrimaryKey]
         public string Id { get; set; } = Guid.NewGuid().ToString("N");
 
-        public string ReceiptNumber { get; set; } = string.Empty; // BON-YYYYMMDD-XXXX
+        public string ReceiptNumber { get; set; } = string.Empty; // FAC-YYYYMMDD-XXXX (REG- when back-dated)
         public DateTime Date { get; set; } = DateTime.UtcNow;
 
         public decimal TotalAmount { get; set; }
