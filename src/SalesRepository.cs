@@ -171,7 +171,7 @@ namespace BelviTec
                         {
                             // Relative to the best seller, not to the total: 30 sold against a top
                             // of 40 gives 75. Everything stays at 0 when the top quantity is 0.
-                            item.Percentage = (double)((double)item.QuantitySold / maxQty * 100);
+                            item.Percentage = (double)item.QuantitySold / maxQty * 100;
                         }
                     }
                 }
@@ -190,7 +190,7 @@ namespace BelviTec
                 var sales = GetSalesByDateRange(start, end).Where(s => !s.IsCancelled);
                 // Null and empty cashier names end up in separate groups, and both are shown as
                 // "Inconnu".
-                var perfMap = sales.GroupBy(s => s.CreatedByUserName)
+                var performances = sales.GroupBy(s => s.CreatedByUserName)
                     .Select(g => new EmployeePerformance
                     {
                         Name = string.IsNullOrEmpty(g.Key) ? "Inconnu" : g.Key,
@@ -200,12 +200,12 @@ namespace BelviTec
                     .OrderByDescending(e => e.TotalRevenue)
                     .ToList();
 
-                if (perfMap.Any())
+                if (performances.Any())
                 {
-                    decimal maxRevenue = perfMap.Max(e => e.TotalRevenue);
+                    decimal maxRevenue = performances.Max(e => e.TotalRevenue);
                     if (maxRevenue > 0)
                     {
-                        foreach (var item in perfMap)
+                        foreach (var item in performances)
                         {
                             // Relative to the top cashier: 1,500 against a top of 2,000 gives 75.
                             // Nothing is set when the top revenue is 0 or less.
@@ -214,7 +214,7 @@ namespace BelviTec
                     }
                 }
 
-                return perfMap;
+                return performances;
             }
         }
 

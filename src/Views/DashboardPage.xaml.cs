@@ -272,10 +272,10 @@ public partial class DashboardPage : UserControl
         }
 
         // ── Bars ──────────────────────────────────────────────────────────
-        double barW = Math.Max(2, slotW * 0.14);
+        double sideGap = Math.Max(2, slotW * 0.14);
         // The bar is the slot width minus a 14 % gap on each side, at least 4 px and at most
-        // MarginBottom (28). With slotW 40: barW 5.6, bar 28.8, limited to 28.
-        double actualBarW = Math.Max(4, Math.Min(MarginBottom, slotW - 2 * barW));
+        // MarginBottom (28). With slotW 40: sideGap 5.6, bar 28.8, limited to 28.
+        double actualBarW = Math.Max(4, Math.Min(MarginBottom, slotW - 2 * sideGap));
         var   lineCenters = new List<Point>();
 
         // X-axis label stride

@@ -1046,12 +1046,12 @@ namespace BelviTec.Views
                 TxtPreviewKpi2Title.Text = "Entrées / Stockages";
                 // Sums units, not rows. Example: deltas +5, +3 and -2 give +8 in entries and 2 in
                 // exits.
-                int stockageCount = flows.Where(f => f.Delta > 0).Sum(f => f.Delta);
-                TxtPreviewTotalUnits.Text = $"+{stockageCount:N0} unité{(stockageCount > 1 ? "s" : "")}";
+                int unitsAdded = flows.Where(f => f.Delta > 0).Sum(f => f.Delta);
+                TxtPreviewTotalUnits.Text = $"+{unitsAdded:N0} unité{(unitsAdded > 1 ? "s" : "")}";
                 
                 TxtPreviewKpi3Title.Text = "Sorties / Pertes";
-                int perteCount = Math.Abs(flows.Where(f => f.Delta < 0).Sum(f => f.Delta));
-                TxtPreviewTotalValue.Text = $"-{perteCount:N0} unité{(perteCount > 1 ? "s" : "")}";
+                int unitsRemoved = Math.Abs(flows.Where(f => f.Delta < 0).Sum(f => f.Delta));
+                TxtPreviewTotalValue.Text = $"-{unitsRemoved:N0} unité{(unitsRemoved > 1 ? "s" : "")}";
                 
                 PreviewDataGrid.Visibility = Visibility.Collapsed;
                 PreviewSalesDataGrid.Visibility = Visibility.Collapsed;
