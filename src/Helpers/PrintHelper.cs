@@ -194,9 +194,9 @@ public static class PrintHelper
             int widthHundredths = (int)Math.Round(widthMm * 3.93701);
 
             // Paged mode: heightHundredths is set to ticket height
+            // A4 and A5 invoices keep their full page, as the invoice document is built for them.
             bool isPaged = settings.TicketSizeMode?.Equals("Paged", StringComparison.OrdinalIgnoreCase) == true
-                && !(settings.TicketFormat?.Contains("A4", StringComparison.OrdinalIgnoreCase) == true
-                     || settings.TicketFormat?.Contains("A5", StringComparison.OrdinalIgnoreCase) == true);
+                && !ReportService.IsFullPageFormat(ReportService.InvoiceFormatOf(settings));
             // Heights of 20 mm or less fall back to 150 mm, which is about 591 hundredths of an
             // inch.
             double heightMm = settings.TicketHeightMm > 20 ? settings.TicketHeightMm : 150.0;

@@ -17,13 +17,8 @@ namespace BelviTec.Reports
             // A null settings argument falls back to the shared current settings.
             settings ??= BelviTec.Helpers.SettingsService.Current;
             
-            // Format resolution precedence: InvoiceFormat, then TicketFormat, defaulting to 80mm
-            string format = string.IsNullOrWhiteSpace(settings.InvoiceFormat) ? (settings.TicketFormat ?? "80mm") : settings.InvoiceFormat;
-            
-            // Any format string containing A4 or A5 anywhere, in any case, gets the full-page
-            // layout; everything else, including custom widths like "58mm", falls through to the
-            // till receipt.
-            bool isCorporate = format.Contains("A4", StringComparison.OrdinalIgnoreCase) || format.Contains("A5", StringComparison.OrdinalIgnoreCase);
+            string format = InvoiceFormatOf(settings);
+            bool isCorporate = IsFullPageFormat(format);
 
             if (isCorporate)
             {
@@ -35,6 +30,15 @@ namespace BelviTec.Reports
                 return CreatePosReceiptDocument(receipt, format, settings);
             }
         }
+
+        // Format resolution precedence: InvoiceFormat, then TicketFormat, defaulting to 80mm
+        internal static string InvoiceFormatOf(BelviTec.Models.AppSettings settings) =>
+            string.IsNullOrWhiteSpace(settings.InvoiceFormat) ? (settings.TicketFormat ?? "80mm") : settings.InvoiceFormat;
+
+        // Any format string containing A4 or A5 anywhere, in any case, gets the full-page layout;
+        // everything else, including custom widths like "58mm", falls through to the till receipt.
+        internal static bool IsFullPageFormat(string format) =>
+            format.Contains("A4", StringComparison.OrdinalIgnoreCase) || format.Contains("A5", StringComparison.OrdinalIgnoreCase);
 
         public static void GenerateInvoicePdf(string filePath, BelviTec.Models.SaleReceipt receipt)
         {
