@@ -173,18 +173,7 @@ namespace BelviTec.Views
             ClosePreview_Click(sender, e);
             if (_previewUser != null)
             {
-                var current = MainWindow.CurrentUser;
-                if (current != null && current.Role != "SUPER ADMIN")
-                {
-                    if (_previewUser.Role == "SUPER ADMIN" || _previewUser.UserName == "suppra")
-                    {
-                        ModernMessageBoxHelper.Show("Vous n'avez pas les droits nécessaires pour modifier un compte Super Administrateur.", "Accès Refusé", MessageBoxButton.OK, MessageBoxImage.Warning);
-                        return;
-                    }
-                }
-                _currentUser = _previewUser;
-                TxtEditorTitle.Text = "Édition de l'Agent";
-                ShowEditor();
+                EditAgent(_previewUser);
             }
         }
 
@@ -205,20 +194,28 @@ namespace BelviTec.Views
         {
             if (sender is FrameworkElement el && el.DataContext is User user)
             {
-                var current = MainWindow.CurrentUser;
-                if (current != null && current.Role != "SUPER ADMIN")
-                {
-                    if (user.Role == "SUPER ADMIN" || user.UserName == "suppra")
-                    {
-                        ModernMessageBoxHelper.Show("Vous n'avez pas les droits nécessaires pour modifier un compte Super Administrateur.", "Accès Refusé", MessageBoxButton.OK, MessageBoxImage.Warning);
-                        return;
-                    }
-                }
-                
-                _currentUser = user;
-                TxtEditorTitle.Text = "Édition de l'Agent";
-                ShowEditor();
+                EditAgent(user);
             }
+        }
+
+        /// <summary>
+        /// Opens the editor on an existing agent. Only a Super Admin may edit a Super Admin account.
+        /// </summary>
+        private void EditAgent(User user)
+        {
+            var current = MainWindow.CurrentUser;
+            if (current != null && current.Role != "SUPER ADMIN")
+            {
+                if (user.Role == "SUPER ADMIN" || user.UserName == "suppra")
+                {
+                    ModernMessageBoxHelper.Show("Vous n'avez pas les droits nécessaires pour modifier un compte Super Administrateur.", "Accès Refusé", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+            }
+            
+            _currentUser = user;
+            TxtEditorTitle.Text = "Édition de l'Agent";
+            ShowEditor();
         }
 
         private void ShowEditor()
@@ -281,7 +278,7 @@ namespace BelviTec.Views
             _currentUser.Email = EditEmail.Text.Trim();
             _currentUser.Phone = EditPhone.Text.Trim();
 
-            _currentUser.Role = (EditRole.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "VENDEUR";
+            _currentUser.Role = selectedRole;
             _currentUser.IsActive = EditStatus.SelectedIndex == 0;
 
             _currentUser.CanAddSearchProducts = CheckAddSearch.IsChecked ?? false;
