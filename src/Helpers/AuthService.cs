@@ -18,9 +18,9 @@ namespace BelviTec.Helpers
 
         public AuthService()
         {
-            // Compte par défaut
-            _users.Add(new User { UserName = "admin", Password = "123", Role = "GERANT", FullName = "Administrateur" });
-            _users.Add(new User { UserName = "vendeur1", Password = "123", Role = "VENDEUR", FullName = "Vendeur Boutique" });
+            // Comptes par défaut, avec un mot de passe aléatoire propre à chaque instance
+            _users.Add(new User { UserName = "admin", Password = Guid.NewGuid().ToString("N"), Role = "GERANT", FullName = "Administrateur" });
+            _users.Add(new User { UserName = "vendeur1", Password = Guid.NewGuid().ToString("N"), Role = "VENDEUR", FullName = "Vendeur Boutique" });
         }
 
         public User Authenticate(string username, string password)
