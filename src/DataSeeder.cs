@@ -67,10 +67,13 @@ namespace BelviTec
                 // 3. Seed Users
                 if (db.Table<User>().Count() == 0)
                 {
-                    var admin = new User { FullName = "Suppra Admin", UserName = "suppra", Role = "SUPER ADMIN", Email = "supra.admin@store.example", Phone = "+000 00 00 00 01", PinCode = "1234", IsActive = true, CanSell = true, CanAddSearchProducts = true, CanModifyProducts = true, IsAdmin = true };
-                    var manager = new User { FullName = "Agent Administratif", UserName = "admin", Role = "GÉRANT", Email = "admin@store.example", Phone = "+000 00 00 00 02", PinCode = "1234", IsActive = true, CanSell = true, CanAddSearchProducts = true, CanModifyProducts = true, IsAdmin = true };
-                    var cashier = new User { FullName = "Vendeur Principal", UserName = "vendeur", Role = "VENDEUR", Email = "vendeur@store.example", Phone = "+000 00 00 00 03", PinCode = "0000", IsActive = true, CanSell = true };
-                    var storage = new User { FullName = "Agent de Stock", UserName = "stock", Role = "MAGASINIER", Email = "stock@store.example", Phone = "+000 00 00 00 04", PinCode = "0000", IsActive = true, CanAddSearchProducts = true, CanModifyProducts = true };
+                    // Each account gets its own random six-digit PIN, shown and changed on the users
+                    // page.
+                    string NewPin() => System.Security.Cryptography.RandomNumberGenerator.GetInt32(1000000).ToString("D6");
+                    var admin = new User { FullName = "Suppra Admin", UserName = "suppra", Role = "SUPER ADMIN", Email = "supra.admin@store.example", Phone = "+000 00 00 00 01", PinCode = NewPin(), IsActive = true, CanSell = true, CanAddSearchProducts = true, CanModifyProducts = true, IsAdmin = true };
+                    var manager = new User { FullName = "Agent Administratif", UserName = "admin", Role = "GÉRANT", Email = "admin@store.example", Phone = "+000 00 00 00 02", PinCode = NewPin(), IsActive = true, CanSell = true, CanAddSearchProducts = true, CanModifyProducts = true, IsAdmin = true };
+                    var cashier = new User { FullName = "Vendeur Principal", UserName = "vendeur", Role = "VENDEUR", Email = "vendeur@store.example", Phone = "+000 00 00 00 03", PinCode = NewPin(), IsActive = true, CanSell = true };
+                    var storage = new User { FullName = "Agent de Stock", UserName = "stock", Role = "MAGASINIER", Email = "stock@store.example", Phone = "+000 00 00 00 04", PinCode = NewPin(), IsActive = true, CanAddSearchProducts = true, CanModifyProducts = true };
                     db.Insert(admin);
                     db.Insert(manager);
                     db.Insert(cashier);

@@ -150,4 +150,19 @@ public class DatabaseTests
             RemoveLegacyFiles("sales.json");
         }
     }
+
+    [Fact]
+    public void SampleStoreSeedGivesEachStoreItsOwnStaffPins()
+    {
+        static string SeededPins()
+        {
+            using var db = new SQLite.SQLiteConnection(":memory:");
+            db.CreateTables(SQLite.CreateFlags.None, typeof(InventoryArticle), typeof(InventoryFlowEntry), typeof(InventoryCategory),
+                typeof(InventoryUnit), typeof(User), typeof(SaleReceipt), typeof(SaleItem));
+            DataSeeder.SeedRealisticStore(db);
+            return string.Join(",", db.Table<User>().OrderBy(u => u.UserName).ToList().Select(u => u.PinCode));
+        }
+
+        Assert.NotEqual(SeededPins(), SeededPins());
+    }
 }
