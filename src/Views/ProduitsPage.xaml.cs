@@ -672,7 +672,9 @@ namespace BelviTec.Views
 
         private void ListBoxItem_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            if (sender is System.Windows.Controls.ListBoxItem item && item.DataContext is ArticleItem product)
+            // Like the edit buttons, which are hidden without CanModify, a double click edits only
+            // for a user who may modify products.
+            if (CanModify && sender is System.Windows.Controls.ListBoxItem item && item.DataContext is ArticleItem product)
             {
                 // Marking the event handled stops the double click from reaching elements further
                 // up.
